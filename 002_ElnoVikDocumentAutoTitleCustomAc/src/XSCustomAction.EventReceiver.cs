@@ -1,0 +1,163 @@
+using System;
+using System.Runtime.InteropServices;
+using System.Security.Permissions;
+using Microsoft.SharePoint;
+using Microsoft.SharePoint.Security;
+using Microsoft.SharePoint.Utilities;
+using Microsoft.SharePoint.Workflow;
+using System.Xml;
+using Microsoft.SharePoint.WebControls;
+using System.Web.UI.WebControls;
+using System.Web.UI;
+using System.Data;
+using System.Web;
+using Microsoft.SharePoint.Administration;
+using Microsoft.SharePoint.WebPartPages;
+namespace ElnoVik.DocumentAutoTitle.CustomAction.Features.XSCustomAction
+{
+    /// <summary>
+    /// This class handles events raised during feature activation and deactivation.
+    /// </summary>
+    /// <remarks>
+    /// The GUID attached to this class may be used during packaging and should not be modified.
+    /// </remarks>
+
+    [Guid("ec6835d6-a812-4883-b7af-adb31d756136")]
+    public class XSCustomActionEventReceiver : SPFeatureReceiver
+    {
+        public override void FeatureActivated(SPFeatureReceiverProperties properties)
+        {
+            string  CA_URL = "";
+            SPSecurity.RunWithElevatedPrivileges(delegate()
+            {
+                SPWebService webService = SPWebService.AdministrationService;
+                SPAdministrationWebApplication webApplication = webService.WebApplications.GetValue<SPAdministrationWebApplication>();
+                // The first site collection of the central administration web application supplies
+                // the base address.
+                CA_URL = webApplication.Sites[0].Url;
+                string btnURL = string.Empty;
+
+                string WebAppPath = "TEMPLATE\\FEATURES\\ElnoVik.DocumentAutoTitle.CustomAction_XSCustomAction\\XMLContainer\\AutoTitle_CA.xml";
+                string fullWebAppPath = SPUtility.GetGenericSetupPath(WebAppPath);
+                XmlDocument xml = new XmlDocument();
+                // With no resolver, external entities and DTDs in the menu file are not fetched.
+                xml.XmlResolver = null;
+                xml.Load(fullWebAppPath);
+                XmlNode docElement = xml.DocumentElement;
+                XmlNodeList nodeList = docElement.ChildNodes;
+                foreach (XmlNode node in nodeList)
+                {
+                    // Every top-level child must carry an Id attribute, and every child of the
+                    // matching node a Url attribute, or the indexer returns null and InnerText
+                    // throws.
+                    if (node.Attributes["Id"].InnerText.Equals("AutotitleLicensing", StringComparison.CurrentCultureIgnoreCase))
+                    {
+                        XmlNodeList nodeListItem = node.ChildNodes;
+                        foreach (XmlNode currNode in nodeListItem)
+                        {
+                            // Only links that start with "/_admin" get the central administration
+                            // address put in front. After one activation they begin with that
+                            // address instead, so activating again does not prefix them a second
+                            // time.
+                            if (currNode.Attributes["Url"].InnerText.StartsWith("/_admin"))
+                            {
+                                btnURL = CA_URL + currNode.Attributes["Url"].InnerText;
+                                currNode.Attributes["Url"].InnerText = btnURL;
+                            }
+                        }
+                    }
+                }
+                // This writes the shared feature file on disk, which runs under the elevated
+                // identity.
+                xml.Save(fullWebAppPath);
+            });
+        }
+
+
+        public override void FeatureDeactivating(SPFeatureReceiverProperties properties)
+        {
+            SPSecurity.CodeToRunElevated code = null;
+            try
+            {
+                // The cast gives null when the feature's parent is not an SPSite; the null
+                // reference then lands in the catch and the elevated retry hits the same cast
+                // again.
+                SPSite site2 = properties.Feature.Parent as SPSite;
+                site2.AllowUnsafeUpdates = true;
+                // Each SPWeb from AllWebs is opened here and not disposed in this loop.
+                foreach (SPWeb web2 in site2.AllWebs)
+                {
+                    web2.AllowUnsafeUpdates = true;
+                    int numberOfLists = 0;
+                    foreach (SPList list1 in web2.Lists)
+                    {
+                        // The title match is exact and case-sensitive, and only generic lists
+                        // count; renamed settings lists are left in place.
+                        if (list1.BaseTemplate == SPListTemplateType.GenericList && list1.Title.Equals("SyreZa Document Auto Title Settings"))
+                        {
+                            numberOfLists++;
+                        }
+                    }
+
+                    // Deleting a list while enumerating web2.Lists would invalidate the
+                    // enumeration, so the matches are counted first and then removed one per pass,
+                    // each pass starting a fresh enumeration and stopping after one delete.
+                    for (int i = 0; i < numberOfLists; i++)
+                    {
+                        foreach (SPList list1 in web2.Lists)
+                        {
+                            if (list1.BaseTemplate == SPListTemplateType.GenericList && list1.Title.Equals("SyreZa Document Auto Title Settings"))
+                            {
+                                web2.Lists.Delete(list1.ID);
+                                break;
+                            }
+                        }
+                    }
+                    web2.AllowUnsafeUpdates = false;
+                }
+                site2.AllowUnsafeUpdates = false;
+            }
+            catch (Exception)
+            {
+                // On any failure the whole cleanup runs again with elevated rights; webs already
+                // handled are scanned again, but lists deleted earlier no longer match, so they
+                // are not deleted twice.
+                if(code == null)
+                 code = delegate()
+                {
+                    SPSite site = properties.Feature.Parent as SPSite;
+                    site.AllowUnsafeUpdates = true;
+                    foreach (SPWeb web in site.AllWebs)
+                    {
+                        web.AllowUnsafeUpdates = true;
+                        int numberOfLists = 0;
+                        foreach (SPList list1 in web.Lists)
+                        {
+                            if (list1.BaseTemplate == SPListTemplateType.GenericList && list1.Title.Equals("SyreZa Document Auto Title Settings"))
+                            {
+                                numberOfLists++;
+                            }
+                        }
+
+                        for (int i = 0; i < numberOfLists; i++)
+                        {
+                            foreach (SPList list1 in web.Lists)
+                            {
+                                if (list1.BaseTemplate == SPListTemplateType.GenericList && list1.Title.Equals("SyreZa Document Auto Title Settings"))
+                                {
+                                    web.Lists.Delete(list1.ID);
+                                    break;
+                                }
+                            }
+                        }
+                        web.AllowUnsafeUpdates = false;
+                    }
+                    site.AllowUnsafeUpdates = false;
+
+                };
+                SPSecurity.RunWithElevatedPrivileges(code);
+            }
+        }
+
+    }
+}
