@@ -2,9 +2,7 @@ using System;
 using System.Runtime.InteropServices;
 using System.Security.Permissions;
 using Microsoft.SharePoint;
-using Microsoft.SharePoint.Security;
 using Microsoft.SharePoint.Utilities;
-using Microsoft.SharePoint.Workflow;
 using System.Xml;
 using Microsoft.SharePoint.WebControls;
 using System.Web.UI.WebControls;
@@ -12,7 +10,6 @@ using System.Web.UI;
 using System.Data;
 using System.Web;
 using Microsoft.SharePoint.Administration;
-using Microsoft.SharePoint.WebPartPages;
 namespace ElnoVik.DocumentAutoTitle.CustomAction.Features.XSCustomAction
 {
     /// <summary>
@@ -93,7 +90,7 @@ namespace ElnoVik.DocumentAutoTitle.CustomAction.Features.XSCustomAction
                     {
                         // The title match is exact and case-sensitive, and only generic lists
                         // count; renamed settings lists are left in place.
-                        if (list1.BaseTemplate == SPListTemplateType.GenericList && list1.Title.Equals("SyreZa Document Auto Title Settings"))
+                        if (list1.BaseTemplate == SPListTemplateType.GenericList && list1.Title.Equals("XStream Document Auto Title Settings"))
                         {
                             numberOfLists++;
                         }
@@ -106,7 +103,7 @@ namespace ElnoVik.DocumentAutoTitle.CustomAction.Features.XSCustomAction
                     {
                         foreach (SPList list1 in web2.Lists)
                         {
-                            if (list1.BaseTemplate == SPListTemplateType.GenericList && list1.Title.Equals("SyreZa Document Auto Title Settings"))
+                            if (list1.BaseTemplate == SPListTemplateType.GenericList && list1.Title.Equals("XStream Document Auto Title Settings"))
                             {
                                 web2.Lists.Delete(list1.ID);
                                 break;
@@ -133,7 +130,7 @@ namespace ElnoVik.DocumentAutoTitle.CustomAction.Features.XSCustomAction
                         int numberOfLists = 0;
                         foreach (SPList list1 in web.Lists)
                         {
-                            if (list1.BaseTemplate == SPListTemplateType.GenericList && list1.Title.Equals("SyreZa Document Auto Title Settings"))
+                            if (list1.BaseTemplate == SPListTemplateType.GenericList && list1.Title.Equals("XStream Document Auto Title Settings"))
                             {
                                 numberOfLists++;
                             }
@@ -143,7 +140,7 @@ namespace ElnoVik.DocumentAutoTitle.CustomAction.Features.XSCustomAction
                         {
                             foreach (SPList list1 in web.Lists)
                             {
-                                if (list1.BaseTemplate == SPListTemplateType.GenericList && list1.Title.Equals("SyreZa Document Auto Title Settings"))
+                                if (list1.BaseTemplate == SPListTemplateType.GenericList && list1.Title.Equals("XStream Document Auto Title Settings"))
                                 {
                                     web.Lists.Delete(list1.ID);
                                     break;

@@ -239,8 +239,8 @@ namespace ElnoVik.DocumentAutoTitle
 
 		#region Sharepoint default section
 
-		private static byte[] ATLKEY = System.Text.ASCIIEncoding.ASCII.GetBytes("KEY-HERE");
-		private static byte[] ATLIV = System.Text.ASCIIEncoding.ASCII.GetBytes("IV--HERE");
+		private static byte[] ATLKEY = System.Text.ASCIIEncoding.ASCII.GetBytes("KEY_HERE");
+		private static byte[] ATLIV = System.Text.ASCIIEncoding.ASCII.GetBytes("IV__HERE");
 
 		/// <summary>
 		/// This method decrypts the encrypted string using DES

@@ -15,8 +15,8 @@ namespace ElnoVik.DocumentAutoTitle
     public class ServiceATLUpdater : SPJobDefinition
     {
         private const string DELIMITER = "|-*-|";
-        private static byte[] ATLKEY = System.Text.Encoding.ASCII.GetBytes("KEYPLACE");
-        private static byte[] ATLIV = System.Text.Encoding.ASCII.GetBytes("IVPLACEH");
+        private static byte[] ATLKEY = System.Text.Encoding.ASCII.GetBytes("KEY_HERE");
+        private static byte[] ATLIV = System.Text.Encoding.ASCII.GetBytes("IV__HERE");
         public ServiceATLUpdater() { }
 
         public ServiceATLUpdater(string jobName, SPService service,

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Text;
-using Microsoft.SharePoint.Workflow;
 using Microsoft.SharePoint;
 using System.Security.Cryptography;
 using Microsoft.SharePoint.Administration;

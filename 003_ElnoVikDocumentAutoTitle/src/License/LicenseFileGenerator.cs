@@ -7,7 +7,6 @@ using System.Security.Permissions;
 using System.Security.Principal;
 
 using Microsoft.SharePoint;
-using Microsoft.SharePoint.WebPartPages;
 using Microsoft.SharePoint.Administration;
 using Microsoft.SharePoint.Utilities;
 

@@ -5,7 +5,6 @@ using Microsoft.SharePoint;
 using Microsoft.SharePoint.Administration;
 using System.Collections.Generic;
 using Microsoft.SharePoint.Utilities;
-using Microsoft.SharePoint.Workflow;
 using System.Xml;
 
 namespace ElnoVik.DocumentAutoTitle.License.Features.XSLicense

@@ -3,10 +3,8 @@ using System.IO;
 using System.Security.Cryptography;
 using System.Runtime.InteropServices;
 using Microsoft.SharePoint;
-using Microsoft.SharePoint.Security;
 using Microsoft.SharePoint.Administration;
 using Microsoft.SharePoint.Utilities;
-using Microsoft.SharePoint.Workflow;
 
 namespace ElnoVik.DocumentAutoTitle.Utils.Features.XSSettingsPage
 {
@@ -484,8 +482,8 @@ namespace ElnoVik.DocumentAutoTitle.Utils.Features.XSSettingsPage
             return DateTime.Parse(fi);
         }
 
-        private static byte[] ATLKEY = System.Text.Encoding.ASCII.GetBytes("CHANGEME");
-        private static byte[] ATLIV = System.Text.Encoding.ASCII.GetBytes("IV_HERE_");
+        private static byte[] ATLKEY = System.Text.Encoding.ASCII.GetBytes("KEY_HERE");
+        private static byte[] ATLIV = System.Text.Encoding.ASCII.GetBytes("IV__HERE");
 
         public static string Encrypt(string originalString)
         {

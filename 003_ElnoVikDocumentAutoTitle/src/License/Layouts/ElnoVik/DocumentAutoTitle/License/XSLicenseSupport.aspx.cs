@@ -9,7 +9,6 @@ using System.Web;
 using System.Data;
 using System.Web.UI;
 using System.Web.UI.HtmlControls;
-using Microsoft.SharePoint.WebPartPages;
 
 using ElnoVik.DocumentAutoTitle;
 

@@ -14,11 +14,8 @@ using System.IO.Compression;
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.Utilities;
 using Microsoft.SharePoint.WebControls;
-using Microsoft.SharePoint.WebPartPages;
 using Microsoft.SharePoint.Administration;
-using Microsoft.SharePoint.WebPartPages.Communication;
 using System.Drawing;
-using Microsoft.SharePoint.Workflow;
 
 namespace ElnoVik.DocumentAutoTitle.License.Layouts.ElnoVik.DocumentAutoTitle.License
 {
@@ -1288,7 +1285,7 @@ namespace ElnoVik.DocumentAutoTitle.License.Layouts.ElnoVik.DocumentAutoTitle.Li
 
                             foreach (SPJobDefinition jobDefinition in SPFarm.Local.TimerService.JobDefinitions)
                             {
-                                if (jobDefinition.Name == "SyreZaATLTimerControl")
+                                if (jobDefinition.Name == "XStreamATLTimerControl")
                                 {
                                     if (jobDefinition != null && jobDefinition.IsDisabled)
                                     {
@@ -1345,7 +1342,7 @@ namespace ElnoVik.DocumentAutoTitle.License.Layouts.ElnoVik.DocumentAutoTitle.Li
 
                             if (!bTimerJobExists)
                             {
-                                ServiceATLUpdater atlJob = new ServiceATLUpdater("SyreZaATLTimerControl");
+                                ServiceATLUpdater atlJob = new ServiceATLUpdater("XStreamATLTimerControl");
                                 SPMinuteSchedule schedule = new SPMinuteSchedule();
                                 schedule.BeginSecond = 0;
                                 schedule.EndSecond = 59;

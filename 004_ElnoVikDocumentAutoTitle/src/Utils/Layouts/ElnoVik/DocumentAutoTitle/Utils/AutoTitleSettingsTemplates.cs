@@ -1,9 +1,7 @@
 using System;
 using Microsoft.SharePoint;
-using Microsoft.SharePoint.Client;
 using Microsoft.SharePoint.Utilities;
 using Microsoft.SharePoint.Administration;
-using Microsoft.SharePoint.Publishing;
 using System.Web;
 using System.Web.UI;
 using System.Web.UI.WebControls;
@@ -26,28 +24,22 @@ using System.Security.Principal;
 
 using System.Web.UI.HtmlControls;
 
-using Microsoft.Office.DocumentManagement.DocumentSets;
-using Microsoft.SharePoint.Portal.WebControls;
-using Microsoft.SharePoint.Taxonomy;
 using System.Runtime.CompilerServices;
 
 
 
 
 
-using Microsoft.SharePoint.Workflow;
 
 
 
 
 using System.Net.Mail;
 
-using Microsoft.SharePoint.Security;
 
 
 
 
-using Microsoft.SharePoint.Administration.Health;
 
 
 namespace ElnoVik.DocumentAutoTitle.Utils.Layouts.ElnoVik.DocumentAutoTitle.Utils

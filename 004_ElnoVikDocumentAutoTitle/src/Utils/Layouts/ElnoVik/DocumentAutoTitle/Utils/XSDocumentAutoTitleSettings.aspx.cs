@@ -11,7 +11,6 @@ using Microsoft.SharePoint.WebControls;
 using System.Web.UI.WebControls;
 using System.Security.Cryptography;
 using Microsoft.SharePoint.Administration;
-using Microsoft.SharePoint.Workflow;
 
 namespace ElnoVik.DocumentAutoTitle.Utils.Layouts.ElnoVik.DocumentAutoTitle.Utils
 {
