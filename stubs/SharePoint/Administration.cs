@@ -29,6 +29,7 @@ namespace Microsoft.SharePoint.Administration
         public Hashtable Properties { get { return properties; } }
         public SPTimerService TimerService { get { return new SPTimerService(); } }
         public SPFeatureCollection Features { get { return new SPFeatureCollection(FarmStore.Current.FarmFeatures, this); } }
+        public IEnumerable<SPFeatureDefinition> FeatureDefinitions { get { return SPFeatureDefinition.All(); } }
         public bool CurrentUserIsAdministrator() { return SPSecurity.Elevated || FarmStore.Current.User.FarmAdministrator; }
     }
 

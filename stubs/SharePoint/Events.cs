@@ -181,17 +181,43 @@ namespace Microsoft.SharePoint
 
         static SPFeatureReceiver Receiver(Guid featureId)
         {
+            SPFeatureDefinition definition = SPFeatureDefinition.All().FirstOrDefault(d => d.Id == featureId);
+            if (definition == null) throw new FileNotFoundException("Feature '" + featureId + "' is not installed in this farm.");
+            if (string.IsNullOrEmpty(definition.ReceiverAssembly)) return null;
+            Type type = Assembly.Load(new AssemblyName(definition.ReceiverAssembly).Name).GetType(definition.ReceiverClass, true);
+            return (SPFeatureReceiver)Activator.CreateInstance(type);
+        }
+    }
+
+    public enum SPFeatureScope { Farm = 0, WebApplication = 1, Site = 2, Web = 3 }
+
+    /// <summary>A feature installed in the hive's FEATURES folder, read from its Feature.xml.</summary>
+    public class SPFeatureDefinition
+    {
+        public Guid Id { get; private set; }
+        public string DisplayName { get; private set; }
+        public SPFeatureScope Scope { get; private set; }
+        public string RootDirectory { get; private set; }
+        public string ReceiverAssembly { get; private set; }
+        public string ReceiverClass { get; private set; }
+
+        internal static List<SPFeatureDefinition> All()
+        {
+            var all = new List<SPFeatureDefinition>();
             string features = Path.Combine(FarmStore.Current.Hive, "TEMPLATE", "FEATURES");
-            foreach (string file in Directory.GetFiles(features, "Feature.xml", SearchOption.AllDirectories))
+            if (!Directory.Exists(features)) return all;
+            foreach (string file in Directory.GetFiles(features, "Feature.xml", SearchOption.AllDirectories).OrderBy(f => f))
             {
                 XElement feature = XElement.Load(file);
-                if (new Guid((string)feature.Attribute("Id")) != featureId) continue;
-                string assembly = (string)feature.Attribute("ReceiverAssembly");
-                if (string.IsNullOrEmpty(assembly)) return null;
-                Type type = Assembly.Load(new AssemblyName(assembly).Name).GetType((string)feature.Attribute("ReceiverClass"), true);
-                return (SPFeatureReceiver)Activator.CreateInstance(type);
+                all.Add(new SPFeatureDefinition
+                {
+                    Id = new Guid((string)feature.Attribute("Id")), DisplayName = (string)feature.Attribute("Title"),
+                    Scope = (SPFeatureScope)Enum.Parse(typeof(SPFeatureScope), (string)feature.Attribute("Scope")),
+                    RootDirectory = Path.GetDirectoryName(file),
+                    ReceiverAssembly = (string)feature.Attribute("ReceiverAssembly"), ReceiverClass = (string)feature.Attribute("ReceiverClass")
+                });
             }
-            throw new FileNotFoundException("Feature '" + featureId + "' is not installed in this farm.");
+            return all;
         }
     }
 }

@@ -123,7 +123,8 @@ namespace Microsoft.SharePoint
                 Servers.Add(new ServerData { Id = new Guid((string)s.Attribute("Id")), Name = (string)s.Attribute("Name"), Local = (bool?)s.Attribute("Local") ?? false });
             foreach (XElement u in settings.Elements("User"))
                 Users.Add(new UserData { Name = (string)u.Attribute("Name"), FarmAdministrator = (bool?)u.Attribute("FarmAdministrator") ?? false });
-            CurrentUser = (string)settings.Attribute("CurrentUser") ?? Users.Where(u => u.FarmAdministrator).Select(u => u.Name).FirstOrDefault();
+            string user = Environment.GetEnvironmentVariable("SPFARM_USER");
+            CurrentUser = !string.IsNullOrEmpty(user) ? user : (string)settings.Attribute("CurrentUser") ?? Users.Where(u => u.FarmAdministrator).Select(u => u.Name).FirstOrDefault();
 
             loading = true;
             if (File.Exists(StatePath))
@@ -162,7 +163,7 @@ namespace Microsoft.SharePoint
             foreach (SiteData site in new[] { Administration, Content })
             {
                 Uri siteUri = new Uri(site.Url);
-                if (Uri.Compare(uri, siteUri, UriComponents.SchemeAndServer, UriFormat.Unescaped, StringComparison.OrdinalIgnoreCase) == 0)
+                if (uri.Scheme == siteUri.Scheme && uri.Port == siteUri.Port)
                     return site;
             }
             throw new FileNotFoundException("There is no site at " + url + ".");
