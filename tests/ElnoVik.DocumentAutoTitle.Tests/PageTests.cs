@@ -1,0 +1,126 @@
+using System;
+using System.Collections.Generic;
+using System.Text.RegularExpressions;
+using Xunit;
+
+namespace ElnoVik.DocumentAutoTitle.Tests
+{
+    /// <summary>A started host with the three features active, shared by the page tests.</summary>
+    public sealed class ActiveHost : IDisposable
+    {
+        public readonly Host Host = new Host();
+        public ActiveHost() { Host.ActivateFeatures(); }
+        public void Dispose() { Host.Stop(); Host.DeleteData(); }
+    }
+
+    /// <summary>J2 with J1 end to end, J8, J9 and J10, through HTTP as a browser sends it.</summary>
+    public class PageTests : IClassFixture<ActiveHost>
+    {
+        const string Main = "ctl00$PlaceHolderMain$";
+        readonly Host host;
+        readonly Browser browser = new Browser();
+
+        public PageTests(ActiveHost active) { host = active.Host; }
+
+        string Settings { get { return host.ContentUrl + "/_layouts/ElnoVik/DocumentAutoTitle/Utils/XSDocumentAutoTitleSettings.aspx"; } }
+        string Licensing { get { return host.CaUrl + "/_admin/ElnoVik/XSATLLicensing.aspx"; } }
+
+        string PostBack(string url, string page, string target, string argument = "", Action<Dictionary<string, string>> edit = null)
+        {
+            Dictionary<string, string> fields = Browser.Fields(page);
+            fields["__EVENTTARGET"] = target;
+            fields["__EVENTARGUMENT"] = argument;
+            if (edit != null) edit(fields);
+            return browser.Post(url, fields);
+        }
+
+        string UploadAndReadTitle(string library, string name)
+        {
+            string url = host.ContentUrl + "/_layouts/library.aspx?List=" + library;
+            browser.Upload(url, new Dictionary<string, string>(), "file", name, "content");
+            return Regex.Match(browser.Get(url), "<td class=\"Title\">([^<]*)</td><td class=\"FileLeafRef\">" + Regex.Escape(name)).Groups[1].Value;
+        }
+
+        [Fact]
+        public void SettingsPageSavesTickedLibrariesAndTheirDocumentsGetTitled()
+        {
+            string page = browser.Get(Settings);
+            Assert.Equal("Documents", Browser.Text(page, "ctl00_PlaceHolderMain_uxGridDocumentLibLists_ctl02_labelcontrol"));
+            Assert.Equal("Reports", Browser.Text(page, "ctl00_PlaceHolderMain_uxGridDocumentLibLists_ctl03_labelcontrol"));
+            Assert.Equal("Documents", Browser.Text(page, "ctl00_PlaceHolderMain_uxCurrentDocLibName"));
+
+            page = PostBack(Settings, page, "CurrentDocumentLibrary", "Reports", f =>
+            {
+                f[Main + "uxTitle"] = "on"; f[Main + "uxFileExtension"] = "on";
+                f[Main + "uxPrefixText"] = "on"; f[Main + "uxPrefix"] = "Pre-"; f[Main + "uxPrefixLast"] = "_";
+                f[Main + "uxPostfixText"] = "on"; f[Main + "uxPostfix"] = "-v"; f[Main + "uxPostfixLast"] = "!";
+            });
+            Assert.Equal("Reports", Browser.Text(page, "ctl00_PlaceHolderMain_uxCurrentDocLibName"));
+            Assert.Equal("", Browser.Fields(page)[Main + "uxPrefix"]);
+            page = PostBack(Settings, page, "CurrentDocumentLibrary", "Documents");
+            Assert.Equal("Pre-", Browser.Fields(page)[Main + "uxPrefix"]);
+
+            page = PostBack(Settings, page, "", "", f => { f[Main + "uxGridDocumentLibLists$ctl02$checkboxcontrol"] = "on"; f[Main + "uxSave"] = "Save"; });
+            Assert.Contains("alert('Changes saved.');", page);
+            Assert.Equal("Pre-_report-v!", UploadAndReadTitle("Documents", "report.docx"));
+            Assert.Equal("", UploadAndReadTitle("Reports", "untouched.docx"));
+
+            page = PostBack(Settings, browser.Get(Settings), "", "", f => f[Main + "uxDeselectAllListItem"] = "Deselect all");
+            PostBack(Settings, page, "", "", f => f[Main + "uxSave"] = "Save");
+            Assert.Equal("", UploadAndReadTitle("Documents", "after.docx"));
+        }
+
+        [Fact]
+        public void LicenseManagementPageShowsTheFarmAndOpensTheProductsLicensingPage()
+        {
+            string page = browser.Get(host.CaUrl + "/_layouts/ElnoVik/DocumentAutoTitle/License/XSLicenseManagementMainForm.aspx");
+            Assert.Equal("2", Browser.Text(page, "ctl00_PlaceHolderMain_uxServerCount"));
+            Assert.Matches(@"^\d{6}-\d{5}-\d{6}-\d*$", Browser.Text(page, "ctl00_PlaceHolderMain_uxServerCode"));
+            Assert.Equal("1", Browser.Text(page, "ctl00_PlaceHolderMain_uxNumberOfSiteCollection"));
+            Assert.Equal("{6f1c2b3a-0d4e-4f5a-9b6c-7d8e9f0a1b2c}", Browser.Text(page, "ctl00_PlaceHolderMain_uxFarmID"));
+            Assert.Matches("Fabrikam Labs Document Auto Title</a></td><td>1.00.01.00</td><td>Server Type</td><td>No Registration</td><td>N/A</td>", page);
+
+            page = PostBack(host.CaUrl + "/_layouts/ElnoVik/DocumentAutoTitle/License/XSLicenseManagementMainForm.aspx", page, Main + "uxProductLists$ctl02$ctl01");
+            Assert.Contains("window.open('" + Licensing + "')", page);
+        }
+
+        [Fact]
+        public void LicensingPageListsServersGeneratesKeysAndAnswersValidate()
+        {
+            string page = browser.Get(Licensing);
+            Assert.Matches("<td>SP-WFE1</td><td>[-0-9a-f]{36}</td><td>Not Registered</td><td><a disabled=\"disabled\">activate</a></td><td>1[56]</td>", page);
+            Assert.Matches("<td>SP-WFE2</td>", page);
+
+            page = PostBack(Licensing, page, Main + "uxGenerateKey");
+            Assert.Matches(@"^\d+-\d+-\d+-\d+$", Browser.Fields(page)[Main + "uxKey"]);
+            Assert.StartsWith("Please copy the given license key", Browser.Text(page, "ctl00_PlaceHolderMain_uxLicenseGetInfo"));
+
+            page = PostBack(Licensing, page, Main + "uxValidate");
+            Assert.Equal("License key is not found, please upload your license.", Browser.Text(page, "ctl00_PlaceHolderMain_uxUserAlert"));
+
+            page = PostBack(Licensing, page, Main + "uxValidate", "", f => { f[Main + "uxHiddenFileContent"] = "not a licence"; f[Main + "uxHiddenFileName"] = "broken.lf"; });
+            Assert.Equal("License file is corrupted, please contact Elnovik.", Browser.Text(page, "ctl00_PlaceHolderMain_uxUserAlert"));
+            Assert.Equal("License file broken.lf has been attached.", Browser.Text(page, "ctl00_PlaceHolderMain_uxFileName"));
+            Assert.Contains("not a licence</textarea>", page);
+        }
+
+        [Fact]
+        public void UploadDialogHandsOnOnlyCheckedLicenceFiles()
+        {
+            string url = host.CaUrl + "/_layouts/ElnoVik/DocumentAutoTitle/License/XSLicenseSupport.aspx";
+            string page = browser.Get(url);
+            Assert.Contains("new RegExp('(.lf)$', 'i')", page);
+            Assert.Contains("alert('Invalid License file format only *.lf files are allowed.')", page);
+            var fields = Browser.Fields(page);
+            fields["btPostBack"] = "Upload";
+
+            fields["HiddenRegExpCheck"] = "";
+            Assert.Equal("", Browser.Fields(browser.Upload(url, fields, "LicenseFileUpload", "skipped.lf", "ignored"))["HiddenString"]);
+
+            fields["HiddenRegExpCheck"] = "Success";
+            Dictionary<string, string> answer = Browser.Fields(browser.Upload(url, fields, "LicenseFileUpload", "farm.lf", "licence text"));
+            Assert.Equal("licence text", answer["HiddenString"]);
+            Assert.Equal("farm.lf", answer["hfFileName"]);
+        }
+    }
+}
