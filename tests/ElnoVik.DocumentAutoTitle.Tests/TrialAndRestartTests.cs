@@ -59,6 +59,19 @@ namespace ElnoVik.DocumentAutoTitle.Tests
         }
 
         [Fact]
+        public void TimerServiceRunsTheTrialJobOnItsMinuteSchedule()
+        {
+            farm.ActivateSettingsFeature();
+            Set(LicenseFieldName.NumOfDays, "99");
+
+            DateTime deadline = DateTime.Now.AddSeconds(100);
+            while (Entry(LicenseFieldName.NumOfDays) == "99" && DateTime.Now < deadline)
+                System.Threading.Thread.Sleep(1000);
+
+            Assert.NotEqual("99", Entry(LicenseFieldName.NumOfDays));
+        }
+
+        [Fact]
         public void RestartKeepsEntriesSettingsReceiversAndJobs()
         {
             farm.ActivateSettingsFeature();
