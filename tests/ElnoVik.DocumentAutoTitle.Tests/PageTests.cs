@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Text.RegularExpressions;
 using Xunit;
 
@@ -64,10 +65,19 @@ namespace ElnoVik.DocumentAutoTitle.Tests
             Assert.Contains("alert('Changes saved.');", page);
             Assert.Equal("Pre-_report-v!", UploadAndReadTitle("Documents", "report.docx"));
             Assert.Equal("", UploadAndReadTitle("Reports", "untouched.docx"));
+            Assert.Empty(Receivers("Reports"));
 
             page = PostBack(Settings, browser.Get(Settings), "", "", f => f[Main + "uxDeselectAllListItem"] = "Deselect all");
             PostBack(Settings, page, "", "", f => f[Main + "uxSave"] = "Save");
             Assert.Equal("", UploadAndReadTitle("Documents", "after.docx"));
+            Assert.Empty(Receivers("Documents"));
+        }
+
+        /// <summary>The library's receiver definitions as the farm saved them.</summary>
+        System.Collections.Generic.IEnumerable<System.Xml.Linq.XElement> Receivers(string library)
+        {
+            return System.Xml.Linq.XElement.Load(System.IO.Path.Combine(host.DataFolder, "database.xml")).Descendants("List")
+                .Single(l => (string)l.Attribute("Title") == library).Elements("Receiver");
         }
 
         [Fact]

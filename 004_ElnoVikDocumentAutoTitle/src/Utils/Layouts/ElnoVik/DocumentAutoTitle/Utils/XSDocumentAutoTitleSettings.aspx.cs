@@ -740,10 +740,10 @@ namespace ElnoVik.DocumentAutoTitle.Utils.Layouts.ElnoVik.DocumentAutoTitle.Util
                         uxHiddenFieldStore.Value = "";
                     }
 
-                    // A library that is stored but no longer ticked loses every receiver from this
+                    // A library that is not ticked loses every receiver from this
                     // assembly. The loop runs backwards because Delete removes entries and shifts
                     // the indexes after them.
-                    if (nCountXMLId == 0 && nCountMemoryId != 0)
+                    if (nCountXMLId == 0)
                     {
                         //Remove the event receivers
                         for (int i = taskItemList.EventReceivers.Count - 1; i >= 0; --i)
