@@ -80,16 +80,11 @@ namespace Microsoft.SharePoint.Administration
             lock (FarmStore.Sync)
             {
                 FarmStore store = FarmStore.Current;
-                SPJobDefinition existing = store.Jobs.FirstOrDefault(j => j.Id == Id);
-                if (existing == null)
+                if (!store.Jobs.Contains(this))
                 {
                     if (store.Jobs.Any(j => j.Name == Name))
                         throw new SPException("An object of the type " + GetType().FullName + " named \"" + Name + "\" already exists under the parent Microsoft.SharePoint.Administration.SPTimerService.");
                     store.Jobs.Add(this);
-                }
-                else if (existing != this)
-                {
-                    existing.Title = Title; existing.Schedule = Schedule; existing.IsDisabled = IsDisabled;
                 }
                 store.Save();
             }
@@ -105,12 +100,7 @@ namespace Microsoft.SharePoint.Administration
         }
 
         /// <summary>Runs the job at once, on this thread.</summary>
-        public void RunNow()
-        {
-            SPJobDefinition saved;
-            lock (FarmStore.Sync) saved = FarmStore.Current.Jobs.FirstOrDefault(j => j.Id == Id) ?? this;
-            FarmStore.Run(saved);
-        }
+        public void RunNow() { FarmStore.Run(this); }
     }
 
     public class SPServer

@@ -180,8 +180,9 @@ namespace Microsoft.SharePoint
 
         public SPListItemCollection GetItems(SPQuery query)
         {
+            Func<ItemData, bool> matches = query.Matcher(this);
             lock (FarmStore.Sync)
-                return new SPListItemCollection(this, Data.Items.Where(i => query.Matches(this, i)).ToList());
+                return new SPListItemCollection(this, Data.Items.Where(matches).ToList());
         }
 
         public void Update()
@@ -196,6 +197,15 @@ namespace Microsoft.SharePoint
         internal FieldData FindField(string name)
         {
             return Data.Fields.FirstOrDefault(f => f.InternalName == name) ?? Data.Fields.FirstOrDefault(f => f.Title == name);
+        }
+
+        /// <summary>The field by internal name or title; SharePoint's ArgumentException when there is none.</summary>
+        internal FieldData Field(string name)
+        {
+            FieldData field;
+            lock (FarmStore.Sync) field = FindField(name);
+            if (field == null) throw new ArgumentException("Value does not fall within the expected range.");
+            return field;
         }
     }
 
@@ -219,13 +229,7 @@ namespace Microsoft.SharePoint
 
         public SPField this[string strDisplayName]
         {
-            get
-            {
-                FieldData field;
-                lock (FarmStore.Sync) field = list.FindField(strDisplayName);
-                if (field == null) throw new ArgumentException("Value does not fall within the expected range.");
-                return new SPField(field);
-            }
+            get { return new SPField(list.Field(strDisplayName)); }
         }
 
         public bool ContainsField(string strName) { lock (FarmStore.Sync) return list.FindField(strName) != null; }
@@ -263,16 +267,20 @@ namespace Microsoft.SharePoint
     {
         public string Query { get; set; }
 
-        /// <summary>The one CAML form the parts write: Where / Eq / FieldRef / Value.</summary>
-        internal bool Matches(SPList list, ItemData item)
+        /// <summary>The one CAML form the parts write: Where / Eq / FieldRef / Value, read once per query.</summary>
+        internal Func<ItemData, bool> Matcher(SPList list)
         {
-            if (string.IsNullOrEmpty(Query)) return true;
+            if (string.IsNullOrEmpty(Query)) return item => true;
             var eq = System.Xml.Linq.XElement.Parse("<Query>" + Query + "</Query>").Element("Where").Element("Eq");
-            string name = (string)eq.Element("FieldRef").Attribute("Name");
-            FieldData field = list.FindField(name);
-            object value;
-            if (field == null || !item.Values.TryGetValue(field.InternalName, out value)) value = null;
-            return Convert.ToString(value) == eq.Element("Value").Value;
+            FieldData field;
+            lock (FarmStore.Sync) field = list.FindField((string)eq.Element("FieldRef").Attribute("Name"));
+            string wanted = eq.Element("Value").Value;
+            return item =>
+            {
+                object value;
+                if (field == null || !item.Values.TryGetValue(field.InternalName, out value)) value = null;
+                return Convert.ToString(value) == wanted;
+            };
         }
     }
 
@@ -327,18 +335,14 @@ namespace Microsoft.SharePoint
         {
             get
             {
-                FieldData field;
-                lock (FarmStore.Sync) field = list.FindField(fieldName);
-                if (field == null) throw new ArgumentException("Value does not fall within the expected range.");
+                FieldData field = list.Field(fieldName);
                 if (field.InternalName == "ID") return ID;
                 object value;
                 return values.TryGetValue(field.InternalName, out value) ? value : null;
             }
             set
             {
-                FieldData field;
-                lock (FarmStore.Sync) field = list.FindField(fieldName);
-                if (field == null) throw new ArgumentException("Value does not fall within the expected range.");
+                FieldData field = list.Field(fieldName);
                 values[field.InternalName] = Coerce(field.Type, value);
             }
         }

@@ -45,6 +45,7 @@ namespace ElnoVik.DocumentAutoTitle.Tests
         /// <summary>The settings item and the receivers as the settings page's Save writes them.</summary>
         public SPList ConfigureLibrary(string library, bool exclude, params string[] parts)
         {
+            string[] names = { "Prefix_Text", "Prefix_List_Column", "Prefix_Post_Text", "Postfix_Text", "Postfix_List_Column", "Postfix_Post_Text" };
             SPWeb web = ContentWeb;
             if (!web.Lists.Cast<SPList>().Any(l => l.Title == SettingsListTitle))
             {
@@ -53,7 +54,7 @@ namespace ElnoVik.DocumentAutoTitle.Tests
                 created.Fields.Add("Document_Library_List_ID", SPFieldType.Text, true);
                 created.Fields.Add("Exclude_File_Extension", SPFieldType.Boolean, true);
                 created.Fields.Add("Always_Set_Title", SPFieldType.Boolean, true);
-                foreach (string name in new[] { "Prefix_Text", "Prefix_List_Column", "Prefix_Post_Text", "Postfix_Text", "Postfix_List_Column", "Postfix_Post_Text" })
+                foreach (string name in names)
                     created.Fields.Add(name, SPFieldType.Text, false);
             }
             SPList lib = web.Lists[library];
@@ -61,7 +62,6 @@ namespace ElnoVik.DocumentAutoTitle.Tests
             settings["Document_Library_List_ID"] = lib.ID.ToString();
             settings["Exclude_File_Extension"] = exclude;
             settings["Always_Set_Title"] = true;
-            string[] names = { "Prefix_Text", "Prefix_List_Column", "Prefix_Post_Text", "Postfix_Text", "Postfix_List_Column", "Postfix_Post_Text" };
             for (int i = 0; i < names.Length; i++) settings[names[i]] = parts[i];
             settings.Update();
             foreach (SPEventReceiverType type in new[] { SPEventReceiverType.ItemAdded, SPEventReceiverType.ItemUpdated })
