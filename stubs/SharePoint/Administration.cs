@@ -14,7 +14,6 @@ namespace Microsoft.SharePoint.Administration
 
     public class SPFarm
     {
-        readonly Hashtable properties = new Hashtable();
         internal SPFarm() { }
 
         public static SPFarm Local { get { FarmStore store = FarmStore.Current; return new SPFarm(); } }
@@ -26,7 +25,8 @@ namespace Microsoft.SharePoint.Administration
         public static void Close() { FarmStore.Close(); }
 
         public Guid Id { get { return FarmStore.Current.FarmId; } }
-        public Hashtable Properties { get { return properties; } }
+        /// <summary>What the farm keeps: each installed solution's version, under "Solution_&lt;id&gt;_Version".</summary>
+        public Hashtable Properties { get { return FarmStore.Current.Properties; } }
         public SPTimerService TimerService { get { return new SPTimerService(); } }
         public SPFeatureCollection Features { get { return new SPFeatureCollection(FarmStore.Current.FarmFeatures, this); } }
         public IEnumerable<SPFeatureDefinition> FeatureDefinitions { get { return SPFeatureDefinition.All(); } }

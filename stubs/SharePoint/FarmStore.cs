@@ -1,6 +1,7 @@
 // Stand-in for SharePoint Server: the farm's configuration and content databases, kept in one
 // XML file in the farm's data folder, and the timer service. Not SharePoint's own code.
 using System;
+using System.Collections;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
@@ -66,6 +67,7 @@ namespace Microsoft.SharePoint
         public SiteData Content;
         public List<SPJobDefinition> Jobs = new List<SPJobDefinition>();
         public List<Guid> FarmFeatures = new List<Guid>();
+        public Hashtable Properties = new Hashtable();
         Timer timer;
         readonly Dictionary<Guid, DateTime> nextRuns = new Dictionary<Guid, DateTime>();
         bool loading;
@@ -123,6 +125,8 @@ namespace Microsoft.SharePoint
                 Servers.Add(new ServerData { Id = new Guid((string)s.Attribute("Id")), Name = (string)s.Attribute("Name"), Local = (bool?)s.Attribute("Local") ?? false });
             foreach (XElement u in settings.Elements("User"))
                 Users.Add(new UserData { Name = (string)u.Attribute("Name"), FarmAdministrator = (bool?)u.Attribute("FarmAdministrator") ?? false });
+            foreach (XElement s in settings.Elements("Solution"))
+                Properties["Solution_" + (string)s.Attribute("Id") + "_Version"] = new Version((string)s.Attribute("Version"));
             string user = Environment.GetEnvironmentVariable("SPFARM_USER");
             CurrentUser = !string.IsNullOrEmpty(user) ? user : (string)settings.Attribute("CurrentUser") ?? Users.Where(u => u.FarmAdministrator).Select(u => u.Name).FirstOrDefault();
 

@@ -19,7 +19,8 @@ namespace SPFarmHost
 
         /// <summary>
         /// On the first start: the farm's settings and the hive (Layouts to TEMPLATE/LAYOUTS, ADMIN to
-        /// TEMPLATE/ADMIN, Features/X to TEMPLATE/FEATURES/&lt;assembly&gt;_X). Later starts keep both.
+        /// TEMPLATE/ADMIN, Features/X to TEMPLATE/FEATURES/&lt;assembly&gt;_X), with the installed solution's
+        /// version, as SharePoint's solution installer records it. Later starts keep both.
         /// </summary>
         public static void FirstStart(string repository, string dataFolder, string caUrl, string contentUrl)
         {
@@ -51,7 +52,8 @@ namespace SPFarmHost
                     new XElement("DocumentLibrary", new XAttribute("Title", "Documents")),
                     new XElement("DocumentLibrary", new XAttribute("Title", "Reports"))),
                 new XElement("User", new XAttribute("Name", "farmadmin"), new XAttribute("FarmAdministrator", true)),
-                new XElement("User", new XAttribute("Name", "reader"))).Save(settings);
+                new XElement("User", new XAttribute("Name", "reader")),
+                new XElement("Solution", new XAttribute("Id", "777ef513-f5f3-459f-a15a-67884894eb13"), new XAttribute("Version", "1.0.1.0"))).Save(settings);
         }
 
         static void Copy(string from, string to)

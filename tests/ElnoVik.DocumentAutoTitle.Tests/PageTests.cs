@@ -88,7 +88,10 @@ namespace ElnoVik.DocumentAutoTitle.Tests
             Assert.Matches(@"^\d{6}-\d{5}-\d{6}-\d*$", Browser.Text(page, "ctl00_PlaceHolderMain_uxServerCode"));
             Assert.Equal("1", Browser.Text(page, "ctl00_PlaceHolderMain_uxNumberOfSiteCollection"));
             Assert.Equal("{6f1c2b3a-0d4e-4f5a-9b6c-7d8e9f0a1b2c}", Browser.Text(page, "ctl00_PlaceHolderMain_uxFarmID"));
-            Assert.Matches("Fabrikam Labs Document Auto Title</a></td><td>1.00.01.00</td><td>Server Type</td><td>No Registration</td><td>N/A</td>", page);
+            Assert.Matches("Fabrikam Labs Document Auto Title</a></td><td>1.0.1.0</td><td>Server Type</td><td>No Registration</td><td>N/A</td>", page);
+            string logo = Regex.Match(page, "<img[^>]*src=\"([^\"]*ATLLogo.png)\"").Groups[1].Value;
+            Assert.Contains("IHDR", browser.Get(new Uri(new Uri(host.CaUrl + "/_layouts/ElnoVik/DocumentAutoTitle/License/"), logo).ToString()));
+            Assert.Equal(System.Net.HttpStatusCode.OK, browser.Status);
 
             page = PostBack(host.CaUrl + "/_layouts/ElnoVik/DocumentAutoTitle/License/XSLicenseManagementMainForm.aspx", page, Main + "uxProductLists$ctl02$ctl01");
             Assert.Contains("window.open('" + Licensing + "')", page);
@@ -98,6 +101,7 @@ namespace ElnoVik.DocumentAutoTitle.Tests
         public void LicensingPageListsServersGeneratesKeysAndAnswersValidate()
         {
             string page = browser.Get(Licensing);
+            Assert.Equal("1.0.1.0", Browser.Text(page, "ctl00_PlaceHolderMain_uxProductVersionLabel"));
             Assert.Matches("<td>SP-WFE1</td><td>[-0-9a-f]{36}</td><td>Not Registered</td><td><a disabled=\"disabled\">activate</a></td><td>1[56]</td>", page);
             Assert.Matches("<td>SP-WFE2</td>", page);
 

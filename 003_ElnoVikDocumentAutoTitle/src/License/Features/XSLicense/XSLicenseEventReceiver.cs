@@ -20,7 +20,7 @@ namespace ElnoVik.DocumentAutoTitle.License.Features.XSLicense
 	{
 		private static string PRODUCT_NAME = "Fabrikam Labs Document Auto Title";
 		private static string PRODUCT_ID = "777ef513-f5f3-459f-a15a-67884894eb13";
-		private static string PRODUCT_LOGO = "_layouts/images/ATLLogo.png";
+		private static string PRODUCT_LOGO = "/_layouts/images/ATLLogo.png";
 		private static string PRODUCT_LICENSEURL = "/_admin/ElnoVik/XSATLLicensing.aspx";
 
 		public override void FeatureActivated(SPFeatureReceiverProperties properties)
