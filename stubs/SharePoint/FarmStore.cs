@@ -312,12 +312,12 @@ namespace Microsoft.SharePoint
                 {
                     var schedule = job.Schedule as SPMinuteSchedule;
                     if (job.IsDisabled || schedule == null) continue;
-                    DateTime next;
+                    DateTime next, later = now.AddMinutes(Math.Max(1, schedule.Interval));
                     if (!nextRuns.TryGetValue(job.Id, out next))
-                        nextRuns[job.Id] = next = now.AddMinutes(Math.Max(1, schedule.Interval));
+                        nextRuns[job.Id] = next = later;
                     if (now >= next)
                     {
-                        nextRuns[job.Id] = now.AddMinutes(Math.Max(1, schedule.Interval));
+                        nextRuns[job.Id] = later;
                         due.Add(job);
                     }
                 }

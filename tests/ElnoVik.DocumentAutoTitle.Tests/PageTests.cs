@@ -25,6 +25,7 @@ namespace ElnoVik.DocumentAutoTitle.Tests
 
         string Settings { get { return host.ContentUrl + "/_layouts/ElnoVik/DocumentAutoTitle/Utils/XSDocumentAutoTitleSettings.aspx"; } }
         string Licensing { get { return host.CaUrl + "/_admin/ElnoVik/XSATLLicensing.aspx"; } }
+        string Management { get { return host.CaUrl + "/_layouts/ElnoVik/DocumentAutoTitle/License/XSLicenseManagementMainForm.aspx"; } }
 
         string PostBack(string url, string page, string target, string argument = "", Action<Dictionary<string, string>> edit = null)
         {
@@ -83,17 +84,17 @@ namespace ElnoVik.DocumentAutoTitle.Tests
         [Fact]
         public void LicenseManagementPageShowsTheFarmAndOpensTheProductsLicensingPage()
         {
-            string page = browser.Get(host.CaUrl + "/_layouts/ElnoVik/DocumentAutoTitle/License/XSLicenseManagementMainForm.aspx");
+            string page = browser.Get(Management);
             Assert.Equal("2", Browser.Text(page, "ctl00_PlaceHolderMain_uxServerCount"));
             Assert.Matches(@"^\d{6}-\d{5}-\d{6}-\d*$", Browser.Text(page, "ctl00_PlaceHolderMain_uxServerCode"));
             Assert.Equal("1", Browser.Text(page, "ctl00_PlaceHolderMain_uxNumberOfSiteCollection"));
             Assert.Equal("{6f1c2b3a-0d4e-4f5a-9b6c-7d8e9f0a1b2c}", Browser.Text(page, "ctl00_PlaceHolderMain_uxFarmID"));
             Assert.Matches("Fabrikam Labs Document Auto Title</a></td><td>1.0.1.0</td><td>Server Type</td><td>No Registration</td><td>N/A</td>", page);
             string logo = Regex.Match(page, "<img[^>]*src=\"([^\"]*ATLLogo.png)\"").Groups[1].Value;
-            Assert.Contains("IHDR", browser.Get(new Uri(new Uri(host.CaUrl + "/_layouts/ElnoVik/DocumentAutoTitle/License/"), logo).ToString()));
+            Assert.Contains("IHDR", browser.Get(new Uri(new Uri(Management), logo).ToString()));
             Assert.Equal(System.Net.HttpStatusCode.OK, browser.Status);
 
-            page = PostBack(host.CaUrl + "/_layouts/ElnoVik/DocumentAutoTitle/License/XSLicenseManagementMainForm.aspx", page, Main + "uxProductLists$ctl02$ctl01");
+            page = PostBack(Management, page, Main + "uxProductLists$ctl02$ctl01");
             Assert.Contains("window.open('" + Licensing + "')", page);
         }
 
