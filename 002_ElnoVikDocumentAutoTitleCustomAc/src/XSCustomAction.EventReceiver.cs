@@ -31,7 +31,9 @@ namespace ElnoVik.DocumentAutoTitle.CustomAction.Features.XSCustomAction
                 SPAdministrationWebApplication webApplication = webService.WebApplications.GetValue<SPAdministrationWebApplication>();
                 // The first site collection of the central administration web application supplies
                 // the base address.
-                CA_URL = webApplication.Sites[0].Url;
+                SPSite caSite = webApplication.Sites[0];
+                CA_URL = caSite.Url;
+                caSite.Dispose();
                 string btnURL = string.Empty;
 
                 string WebAppPath = "TEMPLATE\\FEATURES\\ElnoVik.DocumentAutoTitle.CustomAction_XSCustomAction\\XMLContainer\\AutoTitle_CA.xml";
@@ -81,7 +83,7 @@ namespace ElnoVik.DocumentAutoTitle.CustomAction.Features.XSCustomAction
                 // again.
                 SPSite site2 = properties.Feature.Parent as SPSite;
                 site2.AllowUnsafeUpdates = true;
-                // Each SPWeb from AllWebs is opened here and not disposed in this loop.
+                // Each SPWeb from AllWebs is opened here and disposed at the end of its pass.
                 foreach (SPWeb web2 in site2.AllWebs)
                 {
                     web2.AllowUnsafeUpdates = true;
@@ -111,6 +113,7 @@ namespace ElnoVik.DocumentAutoTitle.CustomAction.Features.XSCustomAction
                         }
                     }
                     web2.AllowUnsafeUpdates = false;
+                    web2.Dispose();
                 }
                 site2.AllowUnsafeUpdates = false;
             }
@@ -122,7 +125,8 @@ namespace ElnoVik.DocumentAutoTitle.CustomAction.Features.XSCustomAction
                 if(code == null)
                  code = delegate()
                 {
-                    SPSite site = properties.Feature.Parent as SPSite;
+                    // A site collection opened inside the delegate runs with the elevated rights.
+                    SPSite site = new SPSite((properties.Feature.Parent as SPSite).Url);
                     site.AllowUnsafeUpdates = true;
                     foreach (SPWeb web in site.AllWebs)
                     {
@@ -148,8 +152,10 @@ namespace ElnoVik.DocumentAutoTitle.CustomAction.Features.XSCustomAction
                             }
                         }
                         web.AllowUnsafeUpdates = false;
+                        web.Dispose();
                     }
                     site.AllowUnsafeUpdates = false;
+                    site.Dispose();
 
                 };
                 SPSecurity.RunWithElevatedPrivileges(code);

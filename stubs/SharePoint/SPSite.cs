@@ -52,6 +52,7 @@ namespace Microsoft.SharePoint
     public class SPSite : IDisposable
     {
         internal readonly SiteData Data;
+        bool disposed;
 
         public SPSite(string requestUrl) { Data = FarmStore.Current.FindSite(requestUrl); }
         internal SPSite(SiteData data) { Data = data; }
@@ -59,11 +60,17 @@ namespace Microsoft.SharePoint
         public Guid ID { get { return Data.Id; } }
         public string Url { get { return Data.Url; } }
         public bool AllowUnsafeUpdates { get; set; }
-        public SPWeb RootWeb { get { return new SPWeb(Data.RootWeb); } }
-        public SPWeb OpenWeb() { return new SPWeb(Data.RootWeb); }
+        public SPWeb RootWeb { get { return OpenWeb(); } }
+
+        /// <summary>A disposed site collection has closed its webs, the context's web included.</summary>
+        public SPWeb OpenWeb()
+        {
+            if (disposed) throw new ObjectDisposedException("SPSite", "The site collection object has been disposed.");
+            return new SPWeb(Data.RootWeb);
+        }
         public IEnumerable<SPWeb> AllWebs { get { return new List<SPWeb> { RootWeb }; } }
         public SPFeatureCollection Features { get { return new SPFeatureCollection(Data.Features, this); } }
-        public void Dispose() { }
+        public void Dispose() { disposed = true; }
     }
 
     public class SPWeb : IDisposable
@@ -349,7 +356,8 @@ namespace Microsoft.SharePoint
 
         static object Coerce(SPFieldType type, object value)
         {
-            if (value == null || (value is string && (string)value == "" && type != SPFieldType.Text && type != SPFieldType.Note)) return null;
+            // An empty text is kept as no value at all, for every field type.
+            if (value == null || (value is string && (string)value == "")) return null;
             switch (type)
             {
                 case SPFieldType.Boolean:

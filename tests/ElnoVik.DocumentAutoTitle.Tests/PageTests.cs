@@ -1,7 +1,9 @@
+extern alias Utils;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text.RegularExpressions;
+using System.Web.UI.WebControls;
 using Xunit;
 
 namespace ElnoVik.DocumentAutoTitle.Tests
@@ -59,11 +61,12 @@ namespace ElnoVik.DocumentAutoTitle.Tests
             });
             Assert.Equal("Reports", Browser.Text(page, "ctl00_PlaceHolderMain_uxCurrentDocLibName"));
             Assert.Equal("", Browser.Fields(page)[Main + "uxPrefix"]);
-            page = PostBack(Settings, page, "CurrentDocumentLibrary", "Documents");
-            Assert.Equal("Pre-", Browser.Fields(page)[Main + "uxPrefix"]);
 
-            page = PostBack(Settings, page, "", "", f => { f[Main + "uxGridDocumentLibLists$ctl02$checkboxcontrol"] = "on"; f[Main + "uxSave"] = "Save"; });
+            for (int save = 0; save < 2; save++)
+                page = PostBack(Settings, page, "", "", f => { f[Main + "uxGridDocumentLibLists$ctl02$checkboxcontrol"] = "on"; f[Main + "uxSave"] = "Save"; });
             Assert.Contains("alert('Changes saved.');", page);
+            Assert.Equal(2, Receivers("Documents").Count());
+            Assert.Equal("Pre-", Browser.Fields(browser.Get(Settings))[Main + "uxPrefix"]);
             Assert.Equal("Pre-_report-v!", UploadAndReadTitle("Documents", "report.docx"));
             Assert.Equal("", UploadAndReadTitle("Reports", "untouched.docx"));
             Assert.Empty(Receivers("Reports"));
@@ -72,6 +75,34 @@ namespace ElnoVik.DocumentAutoTitle.Tests
             PostBack(Settings, page, "", "", f => f[Main + "uxSave"] = "Save");
             Assert.Equal("", UploadAndReadTitle("Documents", "after.docx"));
             Assert.Empty(Receivers("Documents"));
+        }
+
+        [Fact]
+        public void SelectAllValuesReachEveryLibraryWhenALibraryIsClickedNext()
+        {
+            string page = PostBack(Settings, browser.Get(Settings), "", "", f => f[Main + "uxSelectAllListItem"] = "Select all");
+            page = PostBack(Settings, page, "CurrentDocumentLibrary", "Reports", f => { f[Main + "uxPrefixText"] = "on"; f[Main + "uxPrefix"] = "All-"; });
+            Assert.Equal("Reports", Browser.Text(page, "ctl00_PlaceHolderMain_uxCurrentDocLibName"));
+            Assert.Equal("All-", Browser.Fields(page)[Main + "uxPrefix"]);
+        }
+
+        [Fact]
+        public void LibraryRowsPassTheirTitleWholeToTheClickScript()
+        {
+            const string title = "Ann's Q1\\Q2";
+            var table = new System.Data.DataTable();
+            table.Columns.Add("Checkboxbutton");
+            table.Columns.Add("Checkboxlabel");
+            table.Rows.Add(title, title);
+            var grid = new GridView { AutoGenerateColumns = false, DataSource = table };
+            grid.Columns.Add(new TemplateField { ItemTemplate = new Utils::ElnoVik.DocumentAutoTitle.Utils.Layouts.ElnoVik.DocumentAutoTitle.Utils.CheckBoxTemplate() });
+            grid.Columns.Add(new TemplateField { ItemTemplate = new Utils::ElnoVik.DocumentAutoTitle.Utils.Layouts.ElnoVik.DocumentAutoTitle.Utils.LabelTemplate() });
+            grid.DataBind();
+            foreach (string id in new[] { "checkboxcontrol", "labelcontrol" })
+            {
+                string onclick = ((WebControl)grid.Rows[0].FindControl(id)).Attributes["onclick"];
+                Assert.Equal(title, Regex.Unescape(Regex.Match(onclick, @"^\w+\('((?:[^'\\]|\\.)*)'\)$").Groups[1].Value));
+            }
         }
 
         /// <summary>The library's receiver definitions as the farm saved them.</summary>

@@ -62,7 +62,8 @@ namespace ElnoVik.DocumentAutoTitle.Tests
             settings["Document_Library_List_ID"] = lib.ID.ToString();
             settings["Exclude_File_Extension"] = exclude;
             settings["Always_Set_Title"] = true;
-            for (int i = 0; i < names.Length; i++) settings[names[i]] = parts[i];
+            // A blank part is saved as the page's no-entry marker.
+            for (int i = 0; i < names.Length; i++) settings[names[i]] = parts[i] == "" ? "*)@&^$#!*" : parts[i];
             settings.Update();
             foreach (SPEventReceiverType type in new[] { SPEventReceiverType.ItemAdded, SPEventReceiverType.ItemUpdated })
             {

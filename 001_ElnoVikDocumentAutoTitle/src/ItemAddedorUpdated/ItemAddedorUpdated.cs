@@ -351,11 +351,11 @@ namespace ElnoVik.DocumentAutoTitle.ItemAddedorUpdated
                                         }
                               
                                         string final_title = title_prefix_text + title_prefix_col_value + title_prefix_posttext + name_without_ext + title_postfix_text + title_postfix_col_value + title_postfix_posttext;
-                                        if (final_title.Length > 256)
+                                        if (final_title.Length > 255)
                                         {
                                             final_title = title_prefix_text + title_prefix_col_value + title_prefix_posttext + name_without_ext;
                                         }
-                                        if (final_title.Length > 256)
+                                        if (final_title.Length > 255)
                                         {
                                             final_title = name_without_ext;
                                         }

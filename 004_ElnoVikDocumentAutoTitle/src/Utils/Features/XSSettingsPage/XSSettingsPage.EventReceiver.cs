@@ -73,6 +73,7 @@ namespace ElnoVik.DocumentAutoTitle.Utils.Features.XSSettingsPage
                         }
                         catch (Exception erere)
                         {
+                            throw;
                         }
                         finally
                         {
@@ -140,6 +141,7 @@ namespace ElnoVik.DocumentAutoTitle.Utils.Features.XSSettingsPage
                 }
                 catch (Exception erere)
                 {
+                    throw;
                 }
                 finally
                 {
@@ -465,7 +467,7 @@ namespace ElnoVik.DocumentAutoTitle.Utils.Features.XSSettingsPage
             //to write ex info
             try
             {
-                StreamWriter writer = new StreamWriter(@"C:\log.txt");
+                StreamWriter writer = new StreamWriter(@"C:\log.txt", true);
                 writer.WriteLine(strname);
                 writer.Close();
             }

@@ -82,6 +82,7 @@ namespace ElnoVik.DocumentAutoTitle.Utils.Features.XSSettingsPage.XSSettingsPage
                         }
                         catch (Exception ad)
                         {
+                            throw;
                         }
 
 
@@ -137,7 +138,7 @@ namespace ElnoVik.DocumentAutoTitle.Utils.Features.XSSettingsPage.XSSettingsPage
                 }
                 catch (Exception ad)
                 {
-
+                    throw;
                 }
 
             });
@@ -544,7 +545,7 @@ namespace ElnoVik.DocumentAutoTitle.Utils.Features.XSSettingsPage.XSSettingsPage
         {
             try
             {
-                StreamWriter file4 = new StreamWriter(@"C:\log.txt");
+                StreamWriter file4 = new StreamWriter(@"C:\log.txt", true);
                 file4.WriteLine(strname);
                 file4.Close();
             }

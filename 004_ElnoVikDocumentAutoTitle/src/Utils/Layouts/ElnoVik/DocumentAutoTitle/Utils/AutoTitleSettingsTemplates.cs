@@ -69,7 +69,7 @@ namespace ElnoVik.DocumentAutoTitle.Utils.Layouts.ElnoVik.DocumentAutoTitle.Util
             GridViewRow row = (sender as TableCell).Parent as GridViewRow;
 
             String CheckboxbuttonString = (row.DataItem as DataRowView)["Checkboxbutton"].ToString();
-            cb.Attributes.Add("onclick", "checkboxbuttonHit('" + CheckboxbuttonString + "')");
+            cb.Attributes.Add("onclick", "checkboxbuttonHit('" + HttpUtility.JavaScriptStringEncode(CheckboxbuttonString) + "')");
             cb.ID = "checkboxcontrol";
         }
     }
@@ -108,7 +108,7 @@ namespace ElnoVik.DocumentAutoTitle.Utils.Layouts.ElnoVik.DocumentAutoTitle.Util
 
             lbl.Text = hi;
             lbl.ID = "labelcontrol";
-            lbl.Attributes.Add("onclick", "checkboxlabelHit('" + CheckboxlabelString + "')");
+            lbl.Attributes.Add("onclick", "checkboxlabelHit('" + HttpUtility.JavaScriptStringEncode(CheckboxlabelString) + "')");
         }
     }
 }

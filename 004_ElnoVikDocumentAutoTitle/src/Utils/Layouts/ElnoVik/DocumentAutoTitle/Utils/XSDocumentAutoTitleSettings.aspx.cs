@@ -91,6 +91,7 @@ namespace ElnoVik.DocumentAutoTitle.Utils.Layouts.ElnoVik.DocumentAutoTitle.Util
             // Writes made during a GET request, such as creating the settings list on first load,
             // need unsafe updates enabled on the web. The flag is turned back off at line 240.
             myWeb.AllowUnsafeUpdates = true;
+            bool fIsLeavingSelectAll = false;
             if (IsPostBack)
             {
                 uxGridDocumentLibLists.Columns.Clear();
@@ -118,9 +119,15 @@ namespace ElnoVik.DocumentAutoTitle.Utils.Layouts.ElnoVik.DocumentAutoTitle.Util
                     {
                         UpdateTemporaryList();
                     }
+                    // Select All's form values reach every record further down, once the grid is
+                    // bound, and the clicked library is loaded after them.
+                    fIsLeavingSelectAll = uxHiddenFieldCurrentDocumentLibrary.Value.Equals("SelectAll");
                     // The event argument carries the title of the library just clicked.
                     uxHiddenFieldCurrentDocumentLibrary.Value = strArguments;
-                    documentLiblists_SelectedIndexChanged();
+                    if (!fIsLeavingSelectAll)
+                    {
+                        documentLiblists_SelectedIndexChanged();
+                    }
                 }
                 else if (strPostBackControlClientID.Equals("Store"))
                 {
@@ -284,8 +291,6 @@ namespace ElnoVik.DocumentAutoTitle.Utils.Layouts.ElnoVik.DocumentAutoTitle.Util
 
             myWeb.AllowUnsafeUpdates = false;
 
-            mySite.Dispose();
-
             // On first load the first library becomes the current one, so its settings fill the
             // form.
             if (!Page.IsPostBack)
@@ -308,11 +313,16 @@ namespace ElnoVik.DocumentAutoTitle.Utils.Layouts.ElnoVik.DocumentAutoTitle.Util
             }
             else
             {
-                // When Select All is in effect, the shared form values are applied to every
-                // library's record on each postback.
+                // When Select All is in effect, or a library was clicked to leave it, the shared
+                // form values are applied to every library's record on each postback.
                 if (uxHiddenFieldCurrentDocumentLibrary.Value.Equals("SelectAll"))
                 {
                     UpdateTemporaryListOnSelectAll();
+                }
+                else if (fIsLeavingSelectAll)
+                {
+                    UpdateTemporaryListOnSelectAll();
+                    documentLiblists_SelectedIndexChanged();
                 }
             }
         }
@@ -425,6 +435,12 @@ namespace ElnoVik.DocumentAutoTitle.Utils.Layouts.ElnoVik.DocumentAutoTitle.Util
                 }
             }
 
+            // A title that no library has, such as one renamed meanwhile, has no record to update.
+            if (strLastActiveListId.Equals(string.Empty))
+            {
+                return;
+            }
+
             // The record is located by finding the library's ID anywhere in the store string.
             int n = strActive.IndexOf(strLastActiveListId, StringComparison.CurrentCulture);
             if (n != -1)
@@ -490,9 +506,8 @@ namespace ElnoVik.DocumentAutoTitle.Utils.Layouts.ElnoVik.DocumentAutoTitle.Util
                 {
                     strPrefixText = uxPrefix.Text;
                 }
-                // This new-record branch compares against the placeholder item's text. The replace
-                // branch above compares against an empty string.
-                if (uxPrefixText.Checked && !uxPrefixDropdown.Text.Equals("Select a list column"))
+                // The placeholder item's value is empty, as in the replace branch above.
+                if (uxPrefixText.Checked && !uxPrefixDropdown.Text.Equals(""))
                 {
                     strPrefixColumn = uxPrefixDropdown.SelectedValue;
                 }
@@ -504,7 +519,7 @@ namespace ElnoVik.DocumentAutoTitle.Utils.Layouts.ElnoVik.DocumentAutoTitle.Util
                 {
                     strPostfixText = uxPostfix.Text;
                 }
-                if (uxPostfixText.Checked && !uxPostfixDropdown.Text.Equals("Select a list column"))
+                if (uxPostfixText.Checked && !uxPostfixDropdown.Text.Equals(""))
                 {
                     strPostfixColumn = uxPostfixDropdown.SelectedValue;
                 }
@@ -756,7 +771,9 @@ namespace ElnoVik.DocumentAutoTitle.Utils.Layouts.ElnoVik.DocumentAutoTitle.Util
                             }
                         }
                     }
-                    else
+                    // A ticked library that had a settings item before this save has its receivers
+                    // already.
+                    else if (nCountMemoryId == 0)
                     {
                         //Add the event receivers..
                         SPEventReceiverDefinition definition = taskItemList.EventReceivers.Add();
@@ -818,8 +835,6 @@ namespace ElnoVik.DocumentAutoTitle.Utils.Layouts.ElnoVik.DocumentAutoTitle.Util
                 // Rebuilds the hidden store from what was actually saved, so the next postback
                 // starts from persisted data.
                 Update_Hidden_Settings_Store();
-
-                mySite.Dispose();
             }
         }
 
@@ -848,14 +863,11 @@ namespace ElnoVik.DocumentAutoTitle.Utils.Layouts.ElnoVik.DocumentAutoTitle.Util
 
             uxHiddenFieldStore.Value = s;
 
-            mySite.Dispose();
-
             // In Select All mode there is no single library to load into the form.
             if (!uxHiddenFieldCurrentDocumentLibrary.Value.Equals("SelectAll"))
             {
                 documentLiblists_SelectedIndexChanged();
             }
-            mySite.Dispose();
         }
 
         /// <summary>
@@ -995,8 +1007,9 @@ namespace ElnoVik.DocumentAutoTitle.Utils.Layouts.ElnoVik.DocumentAutoTitle.Util
                 }
             }
 
-            int n = strActive.IndexOf(strLastActiveListId, StringComparison.CurrentCulture);
-            // A library with no record in the store shows all options off and all fields blank.
+            int n = strLastActiveListId.Equals(string.Empty) ? -1 : strActive.IndexOf(strLastActiveListId, StringComparison.CurrentCulture);
+            // A library with no record in the store, or a title that no library has, shows all
+            // options off and all fields blank.
             if (n == -1)
             {
 
