@@ -31,7 +31,7 @@ namespace SPFarmHost
             foreach (string project in Directory.GetFiles(repository, "*.csproj", SearchOption.AllDirectories))
             {
                 string part = Path.GetDirectoryName(project);
-                if (!Path.GetFileName(part).StartsWith("00")) continue;
+                if (Path.GetDirectoryName(part) != repository) continue;
                 string assembly = Path.GetFileNameWithoutExtension(project);
                 foreach (string dir in Directory.GetDirectories(part, "*", SearchOption.AllDirectories))
                 {
