@@ -76,7 +76,6 @@ namespace ElnoVik.DocumentAutoTitle.Utils.Layouts.ElnoVik.DocumentAutoTitle.Util
 
         protected void Page_Load(object sender, EventArgs e)
         {
-            Microsoft.SharePoint.SPSite mySite = SPControl.GetContextSite(Context);
             Microsoft.SharePoint.SPWeb myWeb = SPContext.Current.Web;
             // Farm administrators, site collection administrators and users with ManageWeb
             // permission may open the page. Everyone else gets the access denied page.
@@ -89,7 +88,7 @@ namespace ElnoVik.DocumentAutoTitle.Utils.Layouts.ElnoVik.DocumentAutoTitle.Util
             }
 
             // Writes made during a GET request, such as creating the settings list on first load,
-            // need unsafe updates enabled on the web. The flag is turned back off at line 240.
+            // need unsafe updates enabled on the web. The flag is turned back off once the grid is built.
             myWeb.AllowUnsafeUpdates = true;
             bool fIsLeavingSelectAll = false;
             if (IsPostBack)
@@ -113,7 +112,7 @@ namespace ElnoVik.DocumentAutoTitle.Utils.Layouts.ElnoVik.DocumentAutoTitle.Util
                 else if (strPostBackControlClientID.Equals("CurrentDocumentLibrary"))
                 {
                     // The form still shows the library that was selected before this postback. Its
-                    // edits must be stored before line 98 overwrites the current library with the
+                    // edits must be stored before the line below overwrites the current library with the
                     // new argument, or they are lost.
                     if (!uxHiddenFieldCurrentDocumentLibrary.Value.Equals("") && !uxHiddenFieldCurrentDocumentLibrary.Value.Equals("SelectAll"))
                     {
@@ -141,65 +140,64 @@ namespace ElnoVik.DocumentAutoTitle.Utils.Layouts.ElnoVik.DocumentAutoTitle.Util
             {
                 // On first load the hidden settings list is created if no generic list with this
                 // title exists. The rest of the page assumes it exists and indexes it by title.
-                bool fIsTaskExist = false;
-                foreach (SPList taskList in myWeb.Lists)
+                bool fSettingsListExists = false;
+                foreach (SPList list in myWeb.Lists)
                 {
-                    if ((taskList.BaseTemplate == SPListTemplateType.GenericList) && taskList.Title.Equals("XStream Document Auto Title Settings"))
+                    if ((list.BaseTemplate == SPListTemplateType.GenericList) && list.Title.Equals("XStream Document Auto Title Settings"))
                     {
-                        fIsTaskExist = true;
+                        fSettingsListExists = true;
                     }
                 }
-                if (!fIsTaskExist)
+                if (!fSettingsListExists)
                 {
-                    SPWeb webtocreate = SPContext.Current.Web;
-                    webtocreate.AllowUnsafeUpdates = true;
-                    Guid newlistID = webtocreate.Lists.Add("XStream Document Auto Title Settings", "This is a list of settings for the ElnoVik Document Auto Title product.", SPListTemplateType.GenericList);
-                    SPList createdlist = webtocreate.Lists[newlistID];
+                    myWeb.AllowUnsafeUpdates = true;
+                    Guid newlistID = myWeb.Lists.Add("XStream Document Auto Title Settings", "This is a list of settings for the ElnoVik Document Auto Title product.", SPListTemplateType.GenericList);
+                    SPList createdlist = myWeb.Lists[newlistID];
                     // Hides the list so it does not appear among the web's ordinary lists.
                     createdlist.Hidden = true;
                     createdlist.Update();
-                    webtocreate.Update();
+                    myWeb.Update();
 
-                    SPList taskList1 = myWeb.Lists["XStream Document Auto Title Settings"];
+                    SPList newSettingsList = myWeb.Lists["XStream Document Auto Title Settings"];
                     // The library's ID is stored as text. Everywhere else records are matched by
                     // that string.
-                    taskList1.Fields.Add("Document_Library_List_ID", SPFieldType.Text, true);
-                    taskList1.Fields.Add("Exclude_File_Extension", SPFieldType.Boolean, true);
-                    taskList1.Fields.Add("Always_Set_Title", SPFieldType.Boolean, true);
-                    taskList1.Fields.Add("Prefix_Text", SPFieldType.Text, false);
-                    taskList1.Fields.Add("Prefix_List_Column", SPFieldType.Text, false);
-                    taskList1.Fields.Add("Prefix_Post_Text", SPFieldType.Text, false);
-                    taskList1.Fields.Add("Postfix_Text", SPFieldType.Text, false);
-                    taskList1.Fields.Add("Postfix_List_Column", SPFieldType.Text, false);
-                    taskList1.Fields.Add("Postfix_Post_Text", SPFieldType.Text, false);
-                    taskList1.Update();
-                    webtocreate.AllowUnsafeUpdates = false;
+                    newSettingsList.Fields.Add("Document_Library_List_ID", SPFieldType.Text, true);
+                    newSettingsList.Fields.Add("Exclude_File_Extension", SPFieldType.Boolean, true);
+                    newSettingsList.Fields.Add("Always_Set_Title", SPFieldType.Boolean, true);
+                    newSettingsList.Fields.Add("Prefix_Text", SPFieldType.Text, false);
+                    newSettingsList.Fields.Add("Prefix_List_Column", SPFieldType.Text, false);
+                    newSettingsList.Fields.Add("Prefix_Post_Text", SPFieldType.Text, false);
+                    newSettingsList.Fields.Add("Postfix_Text", SPFieldType.Text, false);
+                    newSettingsList.Fields.Add("Postfix_List_Column", SPFieldType.Text, false);
+                    newSettingsList.Fields.Add("Postfix_Post_Text", SPFieldType.Text, false);
+                    newSettingsList.Update();
+                    myWeb.AllowUnsafeUpdates = false;
                 }
 
-                SPList taskList11 = myWeb.Lists["XStream Document Auto Title Settings"];
+                SPList savedSettingsList = myWeb.Lists["XStream Document Auto Title Settings"];
                 _contentOnCustomList = "";
-                foreach (SPListItem taskItem1 in taskList11.Items)
+                foreach (SPListItem settingsItem in savedSettingsList.Items)
                 {
                     // Builds the client-side store from the saved items in the record layout
-                    // described at line 59. The Boolean fields go through ToString, so they come
+                    // described at ONE_DOCUMENTLIB_CONTENT_SEPARATOR. The Boolean fields go through ToString, so they come
                     // out as "True" or "False". Readers compare them against "true" without regard
                     // to case.
-                    _contentOnCustomList += taskItem1["Document_Library_List_ID"].ToString() + ONE_DOCUMENTLIB_CONTENT_SEPARATOR +
-                        taskItem1["Exclude_File_Extension"].ToString() + ONE_DOCUMENTLIB_CONTENT_SEPARATOR +
-                        taskItem1["Always_Set_Title"].ToString() + ONE_DOCUMENTLIB_CONTENT_SEPARATOR +
-                        taskItem1["Prefix_Text"].ToString() + ONE_DOCUMENTLIB_CONTENT_SEPARATOR +
-                        taskItem1["Prefix_List_Column"].ToString() + ONE_DOCUMENTLIB_CONTENT_SEPARATOR +
-                        taskItem1["Prefix_Post_Text"].ToString() + ONE_DOCUMENTLIB_CONTENT_SEPARATOR +
-                        taskItem1["Postfix_Text"].ToString() + ONE_DOCUMENTLIB_CONTENT_SEPARATOR +
-                        taskItem1["Postfix_List_Column"].ToString() + ONE_DOCUMENTLIB_CONTENT_SEPARATOR +
-                        taskItem1["Postfix_Post_Text"].ToString() + TWO_DOCUMENTLIB_CONTENT_SEPARATOR;
+                    _contentOnCustomList += settingsItem["Document_Library_List_ID"].ToString() + ONE_DOCUMENTLIB_CONTENT_SEPARATOR +
+                        settingsItem["Exclude_File_Extension"].ToString() + ONE_DOCUMENTLIB_CONTENT_SEPARATOR +
+                        settingsItem["Always_Set_Title"].ToString() + ONE_DOCUMENTLIB_CONTENT_SEPARATOR +
+                        settingsItem["Prefix_Text"].ToString() + ONE_DOCUMENTLIB_CONTENT_SEPARATOR +
+                        settingsItem["Prefix_List_Column"].ToString() + ONE_DOCUMENTLIB_CONTENT_SEPARATOR +
+                        settingsItem["Prefix_Post_Text"].ToString() + ONE_DOCUMENTLIB_CONTENT_SEPARATOR +
+                        settingsItem["Postfix_Text"].ToString() + ONE_DOCUMENTLIB_CONTENT_SEPARATOR +
+                        settingsItem["Postfix_List_Column"].ToString() + ONE_DOCUMENTLIB_CONTENT_SEPARATOR +
+                        settingsItem["Postfix_Post_Text"].ToString() + TWO_DOCUMENTLIB_CONTENT_SEPARATOR;
                 }
 
                 uxHiddenFieldStore.Value = _contentOnCustomList;
             }
 
             // The grid's template columns are added in code on every request, since they are not
-            // rebuilt from view state. The Clear at line 80 stops postbacks from adding them
+            // rebuilt from view state. The Clear at the start of a postback stops postbacks from adding them
             // twice.
             TemplateField gridviewTemplateCheckBoxControl = new TemplateField();
             gridviewTemplateCheckBoxControl.ItemTemplate = new CheckBoxTemplate();
@@ -222,14 +220,14 @@ namespace ElnoVik.DocumentAutoTitle.Utils.Layouts.ElnoVik.DocumentAutoTitle.Util
             string strFirstListTitle = string.Empty;
 
             int nFirst = 0;
-            foreach (SPList taskList in myWeb.Lists)
+            foreach (SPList list in myWeb.Lists)
             {
-                if (taskList.BaseTemplate == SPListTemplateType.DocumentLibrary)
+                if (list.BaseTemplate == SPListTemplateType.DocumentLibrary)
                 {
                     if (nFirst == 0)
                     {
                         nFirst++;
-                        strFirstListTitle = taskList.Title;
+                        strFirstListTitle = list.Title;
                     }
                   
                     //add checkbox and label in grid view row
@@ -237,13 +235,13 @@ namespace ElnoVik.DocumentAutoTitle.Utils.Layouts.ElnoVik.DocumentAutoTitle.Util
                     // Each row's check box and label both carry the library title. Later code maps
                     // a row back to its library by matching this title against the library titles
                     // in the web.
-                    toAdd["Checkboxbutton"] = taskList.Title;
-                    toAdd["Checkboxlabel"] = taskList.Title;
+                    toAdd["Checkboxbutton"] = list.Title;
+                    toAdd["Checkboxlabel"] = list.Title;
                     dataTableCheckBoxButton.Rows.Add(toAdd);
                 }
             }
-            // Binding is done only when at least one library was found. With no rows, HeaderRow at
-            // line 201 would have nothing to hide.
+            // Binding is done only when at least one library was found. With no rows, HeaderRow below
+            // would have nothing to hide.
             if (nFirst != 0)
             {
                 uxGridDocumentLibLists.DataSource = dataTableCheckBoxButton;
@@ -256,28 +254,28 @@ namespace ElnoVik.DocumentAutoTitle.Utils.Layouts.ElnoVik.DocumentAutoTitle.Util
 
             // Ticks the row of every library that already has a saved settings item. The item's
             // stored ID is turned into a title here because grid rows know only titles.
-            SPList taskList12 = myWeb.Lists["XStream Document Auto Title Settings"];
-            foreach (SPListItem taskItem1 in taskList12.Items)
+            SPList settingsList = myWeb.Lists["XStream Document Auto Title Settings"];
+            foreach (SPListItem settingsItem in settingsList.Items)
             {
-                foreach (GridViewRow gvr1 in uxGridDocumentLibLists.Rows)
+                foreach (GridViewRow row in uxGridDocumentLibLists.Rows)
                 {
-                    Label labelText1 = (Label)gvr1.FindControl("labelcontrol");
-                    System.Web.UI.WebControls.CheckBox myCheckBox1 = (System.Web.UI.WebControls.CheckBox)gvr1.FindControl("checkboxcontrol");
+                    Label label = (Label)row.FindControl("labelcontrol");
+                    System.Web.UI.WebControls.CheckBox checkBox = (System.Web.UI.WebControls.CheckBox)row.FindControl("checkboxcontrol");
                     //get list by id
                     string strListTitle = string.Empty;
-                    foreach (SPList taskList11 in myWeb.Lists)
+                    foreach (SPList list in myWeb.Lists)
                     {
-                        if ((taskList11.BaseTemplate == SPListTemplateType.DocumentLibrary))
+                        if ((list.BaseTemplate == SPListTemplateType.DocumentLibrary))
                         {
-                            if (taskList11.ID.ToString().Equals(taskItem1["Document_Library_List_ID"].ToString(), StringComparison.CurrentCultureIgnoreCase))
+                            if (list.ID.ToString().Equals(settingsItem["Document_Library_List_ID"].ToString(), StringComparison.CurrentCultureIgnoreCase))
                             {
-                                strListTitle = taskList11.Title.ToString();
+                                strListTitle = list.Title;
                             }
                         }
                     }
-                    if (labelText1.Text.Equals(strListTitle))
+                    if (label.Text.Equals(strListTitle))
                     {
-                        myCheckBox1.Checked = true;
+                        checkBox.Checked = true;
                     }
                 }
             }
@@ -335,22 +333,22 @@ namespace ElnoVik.DocumentAutoTitle.Utils.Layouts.ElnoVik.DocumentAutoTitle.Util
         public void UpdateTemporaryListOnSelectAll()
         {
             string strActive = uxHiddenFieldStore.Value;
-            foreach (GridViewRow gvr1 in uxGridDocumentLibLists.Rows)
+            foreach (GridViewRow row in uxGridDocumentLibLists.Rows)
             {
-                Label labelText1 = (Label)gvr1.FindControl("labelcontrol");
-                System.Web.UI.WebControls.CheckBox myCheckBox1 = (System.Web.UI.WebControls.CheckBox)gvr1.FindControl("checkboxcontrol");
+                Label label = (Label)row.FindControl("labelcontrol");
+                System.Web.UI.WebControls.CheckBox checkBox = (System.Web.UI.WebControls.CheckBox)row.FindControl("checkboxcontrol");
 
-                string strLabelText = labelText1.Text;
+                string strLabelText = label.Text;
 
                 SPWeb myweb = SPContext.Current.Web;
                 string strListId = string.Empty;
-                foreach (SPList taskList in myweb.Lists)
+                foreach (SPList list in myweb.Lists)
                 {
-                    if ((taskList.BaseTemplate == SPListTemplateType.DocumentLibrary))
+                    if ((list.BaseTemplate == SPListTemplateType.DocumentLibrary))
                     {
-                        if (taskList.Title.Equals(strLabelText, StringComparison.CurrentCultureIgnoreCase))
+                        if (list.Title.Equals(strLabelText, StringComparison.CurrentCultureIgnoreCase))
                         {
-                            strListId = taskList.ID.ToString();
+                            strListId = list.ID.ToString();
                         }
                     }
                 }
@@ -403,10 +401,10 @@ namespace ElnoVik.DocumentAutoTitle.Utils.Layouts.ElnoVik.DocumentAutoTitle.Util
                     // Checked.ToString() writes "True" or "False". Readers accept any case of
                     // "true".
                     string ReplWith = strListId + ONE_DOCUMENTLIB_CONTENT_SEPARATOR + uxFileExtension.Checked.ToString() + ONE_DOCUMENTLIB_CONTENT_SEPARATOR +
-                    uxTitle.Checked.ToString() + ONE_DOCUMENTLIB_CONTENT_SEPARATOR + strPrefixText.ToString() +
-                    ONE_DOCUMENTLIB_CONTENT_SEPARATOR + strPrefixColumn.ToString() + ONE_DOCUMENTLIB_CONTENT_SEPARATOR + strPrefixPostText.ToString() +
-                    ONE_DOCUMENTLIB_CONTENT_SEPARATOR + strPostfixText.ToString() + ONE_DOCUMENTLIB_CONTENT_SEPARATOR + strPostfixColumn.ToString() +
-                    ONE_DOCUMENTLIB_CONTENT_SEPARATOR + strPostfixPostText.ToString();
+                    uxTitle.Checked.ToString() + ONE_DOCUMENTLIB_CONTENT_SEPARATOR + strPrefixText +
+                    ONE_DOCUMENTLIB_CONTENT_SEPARATOR + strPrefixColumn + ONE_DOCUMENTLIB_CONTENT_SEPARATOR + strPrefixPostText +
+                    ONE_DOCUMENTLIB_CONTENT_SEPARATOR + strPostfixText + ONE_DOCUMENTLIB_CONTENT_SEPARATOR + strPostfixColumn +
+                    ONE_DOCUMENTLIB_CONTENT_SEPARATOR + strPostfixPostText;
 
                     strActive = strActive.Replace(strToReplace, ReplWith);
                 }
@@ -427,11 +425,11 @@ namespace ElnoVik.DocumentAutoTitle.Utils.Layouts.ElnoVik.DocumentAutoTitle.Util
 
             SPWeb myweb = SPContext.Current.Web;
             string strLastActiveListId = string.Empty;
-            foreach (SPList taskList in myweb.Lists)
+            foreach (SPList list in myweb.Lists)
             {
-                if ((taskList.BaseTemplate == SPListTemplateType.DocumentLibrary) && taskList.Title.Equals(strLastActiveSelected, StringComparison.CurrentCultureIgnoreCase))
+                if ((list.BaseTemplate == SPListTemplateType.DocumentLibrary) && list.Title.Equals(strLastActiveSelected, StringComparison.CurrentCultureIgnoreCase))
                 {
-                    strLastActiveListId = taskList.ID.ToString();
+                    strLastActiveListId = list.ID.ToString();
                 }
             }
 
@@ -484,10 +482,10 @@ namespace ElnoVik.DocumentAutoTitle.Utils.Layouts.ElnoVik.DocumentAutoTitle.Util
                 }
 
                 string ReplWith = strLastActiveListId + ONE_DOCUMENTLIB_CONTENT_SEPARATOR + uxFileExtension.Checked.ToString() + ONE_DOCUMENTLIB_CONTENT_SEPARATOR +
-                    uxTitle.Checked.ToString() + ONE_DOCUMENTLIB_CONTENT_SEPARATOR + strPrefixText.ToString() +
-                    ONE_DOCUMENTLIB_CONTENT_SEPARATOR + strPrefixColumn.ToString() + ONE_DOCUMENTLIB_CONTENT_SEPARATOR + strPrefixPostText.ToString() +
-                    ONE_DOCUMENTLIB_CONTENT_SEPARATOR + strPostfixText.ToString() + ONE_DOCUMENTLIB_CONTENT_SEPARATOR + strPostfixColumn.ToString() +
-                    ONE_DOCUMENTLIB_CONTENT_SEPARATOR + strPostfixPostText.ToString();
+                    uxTitle.Checked.ToString() + ONE_DOCUMENTLIB_CONTENT_SEPARATOR + strPrefixText +
+                    ONE_DOCUMENTLIB_CONTENT_SEPARATOR + strPrefixColumn + ONE_DOCUMENTLIB_CONTENT_SEPARATOR + strPrefixPostText +
+                    ONE_DOCUMENTLIB_CONTENT_SEPARATOR + strPostfixText + ONE_DOCUMENTLIB_CONTENT_SEPARATOR + strPostfixColumn +
+                    ONE_DOCUMENTLIB_CONTENT_SEPARATOR + strPostfixPostText;
 
                 strActive = strActive.Replace(strToReplace, ReplWith);
                 uxHiddenFieldStore.Value = strActive;
@@ -529,10 +527,10 @@ namespace ElnoVik.DocumentAutoTitle.Utils.Layouts.ElnoVik.DocumentAutoTitle.Util
                 }
 
                 string ReplWith = strLastActiveListId + ONE_DOCUMENTLIB_CONTENT_SEPARATOR + uxFileExtension.Checked.ToString() + ONE_DOCUMENTLIB_CONTENT_SEPARATOR +
-                uxTitle.Checked.ToString() + ONE_DOCUMENTLIB_CONTENT_SEPARATOR + strPrefixText.ToString() +
-                ONE_DOCUMENTLIB_CONTENT_SEPARATOR + strPrefixColumn.ToString() + ONE_DOCUMENTLIB_CONTENT_SEPARATOR + strPrefixPostText.ToString() +
-                ONE_DOCUMENTLIB_CONTENT_SEPARATOR + strPostfixText.ToString() + ONE_DOCUMENTLIB_CONTENT_SEPARATOR + strPostfixColumn.ToString() +
-                ONE_DOCUMENTLIB_CONTENT_SEPARATOR + strPostfixPostText.ToString() +
+                uxTitle.Checked.ToString() + ONE_DOCUMENTLIB_CONTENT_SEPARATOR + strPrefixText +
+                ONE_DOCUMENTLIB_CONTENT_SEPARATOR + strPrefixColumn + ONE_DOCUMENTLIB_CONTENT_SEPARATOR + strPrefixPostText +
+                ONE_DOCUMENTLIB_CONTENT_SEPARATOR + strPostfixText + ONE_DOCUMENTLIB_CONTENT_SEPARATOR + strPostfixColumn +
+                ONE_DOCUMENTLIB_CONTENT_SEPARATOR + strPostfixPostText +
                 TWO_DOCUMENTLIB_CONTENT_SEPARATOR;
 
                 // A new record is appended after the others, terminator included, so the record
@@ -551,42 +549,41 @@ namespace ElnoVik.DocumentAutoTitle.Utils.Layouts.ElnoVik.DocumentAutoTitle.Util
         {
             string strActive = uxHiddenFieldStore.Value;
 
-            Microsoft.SharePoint.SPSite mySite = SPControl.GetContextSite(Context);
             SPWeb myWeb = SPContext.Current.Web;
 
-            SPList taskList13 = myWeb.Lists["XStream Document Auto Title Settings"];
+            SPList settingsList = myWeb.Lists["XStream Document Auto Title Settings"];
 
-            int count1 = 0;
-            foreach (GridViewRow gvr1 in uxGridDocumentLibLists.Rows)
+            int checkedCount = 0;
+            foreach (GridViewRow row in uxGridDocumentLibLists.Rows)
             {
-                System.Web.UI.WebControls.CheckBox myCheckBox2 = (System.Web.UI.WebControls.CheckBox)gvr1.FindControl("checkboxcontrol");
-                if (myCheckBox2.Checked)
+                System.Web.UI.WebControls.CheckBox checkBox = (System.Web.UI.WebControls.CheckBox)row.FindControl("checkboxcontrol");
+                if (checkBox.Checked)
                 {
-                    count1++;
+                    checkedCount++;
                 }
             }
 
             // One slot larger than the number of ticked rows. The loops further down run to Length
             // - 1, so the extra slot is never read. A length of 1 therefore means no library is
             // ticked.
-            string[] strCheckedCustomListId = new string[count1 + 1];
-            int kk = 0;
-            foreach (GridViewRow gvr1 in uxGridDocumentLibLists.Rows)
+            string[] strCheckedCustomListId = new string[checkedCount + 1];
+            int checkedIndex = 0;
+            foreach (GridViewRow row in uxGridDocumentLibLists.Rows)
             {
-                Label labelText1 = (Label)gvr1.FindControl("labelcontrol");
-                System.Web.UI.WebControls.CheckBox myCheckBox1 = (System.Web.UI.WebControls.CheckBox)gvr1.FindControl("checkboxcontrol");
-                if (myCheckBox1.Checked)
+                Label label = (Label)row.FindControl("labelcontrol");
+                System.Web.UI.WebControls.CheckBox checkBox = (System.Web.UI.WebControls.CheckBox)row.FindControl("checkboxcontrol");
+                if (checkBox.Checked)
                 {
-                    string strListTitle = string.Empty;
+                    string strListId = string.Empty;
                     try
                     {
                         // Title lookups ignore case. When several libraries match, the last one in
                         // the web's list order wins.
-                        foreach (SPList taskList in myWeb.Lists)
+                        foreach (SPList list in myWeb.Lists)
                         {
-                            if ((taskList.BaseTemplate == SPListTemplateType.DocumentLibrary) && taskList.Title.Equals(labelText1.Text, StringComparison.CurrentCultureIgnoreCase))
+                            if ((list.BaseTemplate == SPListTemplateType.DocumentLibrary) && list.Title.Equals(label.Text, StringComparison.CurrentCultureIgnoreCase))
                             {
-                                strListTitle = taskList.ID.ToString();
+                                strListId = list.ID.ToString();
                             }
                         }
                     }
@@ -594,39 +591,39 @@ namespace ElnoVik.DocumentAutoTitle.Utils.Layouts.ElnoVik.DocumentAutoTitle.Util
                     {
 
                     }
-                    if (!strListTitle.Equals(string.Empty))
+                    if (!strListId.Equals(string.Empty))
                     {
-                        strCheckedCustomListId[kk] = strListTitle;
-                        kk++;
+                        strCheckedCustomListId[checkedIndex] = strListId;
+                        checkedIndex++;
                     }
                 }
             }
 
             //get count of items
-            int count = taskList13.Items.Count;
+            int count = settingsList.Items.Count;
             // Also one slot larger than needed, for the same Length - 1 loops.
-            string[] strXMLStoreListId = new string[count + 1];
+            string[] strStoredListId = new string[count + 1];
             int k = 0;
-            foreach (SPListItem taskItem1 in taskList13.Items)
+            foreach (SPListItem settingsItem in settingsList.Items)
             {
-                strXMLStoreListId[k] = taskItem1["Document_Library_List_ID"].ToString();
+                strStoredListId[k] = settingsItem["Document_Library_List_ID"].ToString();
                 k++;
             }
-            int index1 = 0;
-            bool fIsFound1 = false;
+            int nRecordStart = 0;
+            bool fIsDone = false;
 
-            // Walks the store record by record. index1 is always the start of a record, meaning
+            // Walks the store record by record. nRecordStart is always the start of a record, meaning
             // the first character of its list ID.
-            while (strActive.IndexOf(TWO_DOCUMENTLIB_CONTENT_SEPARATOR, index1) != -1 && !fIsFound1)
+            while (strActive.IndexOf(TWO_DOCUMENTLIB_CONTENT_SEPARATOR, nRecordStart) != -1 && !fIsDone)
             {
-                int nCurrentEnd = strActive.IndexOf(TWO_DOCUMENTLIB_CONTENT_SEPARATOR, index1);
-                string strCurrentText = strActive.Substring(index1, nCurrentEnd - index1);
+                int nCurrentEnd = strActive.IndexOf(TWO_DOCUMENTLIB_CONTENT_SEPARATOR, nRecordStart);
+                string strCurrentText = strActive.Substring(nRecordStart, nCurrentEnd - nRecordStart);
 
-                int nCurrentEndListId = strActive.IndexOf(ONE_DOCUMENTLIB_CONTENT_SEPARATOR, index1);
+                int nCurrentEndListId = strActive.IndexOf(ONE_DOCUMENTLIB_CONTENT_SEPARATOR, nRecordStart);
                 // A GUID in the default string form is 36 characters. For a record starting at 0,
                 // the first separator is at 36, the extension flag starts at 36 + 9 = 45, and its
                 // end is found by searching from 37 onward.
-                string strCurrentListId = strActive.Substring(index1, nCurrentEndListId - index1);
+                string strCurrentListId = strActive.Substring(nRecordStart, nCurrentEndListId - nRecordStart);
 
                 int nCurrentEndFileExtScope = strActive.IndexOf(ONE_DOCUMENTLIB_CONTENT_SEPARATOR, nCurrentEndListId + 1);
                 string strCurrentFileExtScope = strActive.Substring(nCurrentEndListId + LENGTH_OF_SEPARATOR, nCurrentEndFileExtScope - nCurrentEndListId - LENGTH_OF_SEPARATOR);
@@ -657,95 +654,95 @@ namespace ElnoVik.DocumentAutoTitle.Utils.Layouts.ElnoVik.DocumentAutoTitle.Util
                 SPQuery q = new SPQuery();
                 // The ID is escaped so that characters in it cannot break the CAML XML.
                 q.Query = "<Where><Eq><FieldRef Name='Document_Library_List_ID' /><Value Type='Text'>" + System.Security.SecurityElement.Escape(strCurrentListId) + "</Value></Eq></Where>";
-                SPListItemCollection foundItems = taskList13.GetItems(q);
+                SPListItemCollection foundItems = settingsList.GetItems(q);
                 // One match updates that item and none creates one. Two or more matches leave the
                 // items untouched.
                 if (foundItems.Count == 1)
                 {
-                    SPListItem temporaryListItem = foundItems[0];
+                    SPListItem settingsItem = foundItems[0];
                     if (strCurrentFileExtScope.Equals("true", StringComparison.CurrentCultureIgnoreCase))
                     {
-                        temporaryListItem["Exclude_File_Extension"] = true;
+                        settingsItem["Exclude_File_Extension"] = true;
                     }
                     else
                     {
-                        temporaryListItem["Exclude_File_Extension"] = false;
+                        settingsItem["Exclude_File_Extension"] = false;
                     }
                     if (strCurrentTitleScope.Equals("true", StringComparison.CurrentCultureIgnoreCase))
                     {
-                        temporaryListItem["Always_Set_Title"] = true;
+                        settingsItem["Always_Set_Title"] = true;
                     }
                     else
                     {
-                        temporaryListItem["Always_Set_Title"] = false;
+                        settingsItem["Always_Set_Title"] = false;
                     }
-                    temporaryListItem["Prefix_Text"] = strCurrentPrefixText;
-                    temporaryListItem["Prefix_List_Column"] = strCurrentPrefixColumn;
-                    temporaryListItem["Prefix_Post_Text"] = strCurrentPrefixPostText;
-                    temporaryListItem["Postfix_Text"] = strCurrentPostfixText;
-                    temporaryListItem["Postfix_List_Column"] = strCurrentPostfixColumn;
-                    temporaryListItem["Postfix_Post_Text"] = strCurrentPostfixPostText;
-                    temporaryListItem.Update();
+                    settingsItem["Prefix_Text"] = strCurrentPrefixText;
+                    settingsItem["Prefix_List_Column"] = strCurrentPrefixColumn;
+                    settingsItem["Prefix_Post_Text"] = strCurrentPrefixPostText;
+                    settingsItem["Postfix_Text"] = strCurrentPostfixText;
+                    settingsItem["Postfix_List_Column"] = strCurrentPostfixColumn;
+                    settingsItem["Postfix_Post_Text"] = strCurrentPostfixPostText;
+                    settingsItem.Update();
                 }
                 else if (foundItems.Count == 0)
                 {
-                    SPListItem temporaryListItem = taskList13.Items.Add();
-                    temporaryListItem["Document_Library_List_ID"] = strCurrentListId;
+                    SPListItem settingsItem = settingsList.Items.Add();
+                    settingsItem["Document_Library_List_ID"] = strCurrentListId;
                     if (strCurrentFileExtScope.Equals("true", StringComparison.CurrentCultureIgnoreCase))
                     {
-                        temporaryListItem["Exclude_File_Extension"] = true;
+                        settingsItem["Exclude_File_Extension"] = true;
                     }
                     else
                     {
-                        temporaryListItem["Exclude_File_Extension"] = false;
+                        settingsItem["Exclude_File_Extension"] = false;
                     }
                     if (strCurrentTitleScope.Equals("true", StringComparison.CurrentCultureIgnoreCase))
                     {
-                        temporaryListItem["Always_Set_Title"] = true;
+                        settingsItem["Always_Set_Title"] = true;
                     }
                     else
                     {
-                        temporaryListItem["Always_Set_Title"] = false;
+                        settingsItem["Always_Set_Title"] = false;
                     }
-                    temporaryListItem["Prefix_Text"] = strCurrentPrefixText;
-                    temporaryListItem["Prefix_List_Column"] = strCurrentPrefixColumn;
-                    temporaryListItem["Prefix_Post_Text"] = strCurrentPrefixPostText;
-                    temporaryListItem["Postfix_Text"] = strCurrentPostfixText;
-                    temporaryListItem["Postfix_List_Column"] = strCurrentPostfixColumn;
-                    temporaryListItem["Postfix_Post_Text"] = strCurrentPostfixPostText;
-                    temporaryListItem.Update();
+                    settingsItem["Prefix_Text"] = strCurrentPrefixText;
+                    settingsItem["Prefix_List_Column"] = strCurrentPrefixColumn;
+                    settingsItem["Prefix_Post_Text"] = strCurrentPrefixPostText;
+                    settingsItem["Postfix_Text"] = strCurrentPostfixText;
+                    settingsItem["Postfix_List_Column"] = strCurrentPostfixColumn;
+                    settingsItem["Postfix_Post_Text"] = strCurrentPostfixPostText;
+                    settingsItem.Update();
                 }
                 // Moves to the character just past the next terminator, which is the start of the
                 // following record.
-                index1 = strActive.IndexOf(TWO_DOCUMENTLIB_CONTENT_SEPARATOR, index1 + LENGTH_OF_SEPARATOR) + LENGTH_OF_SEPARATOR;
-                if (index1 == -1)
+                nRecordStart = strActive.IndexOf(TWO_DOCUMENTLIB_CONTENT_SEPARATOR, nRecordStart + LENGTH_OF_SEPARATOR) + LENGTH_OF_SEPARATOR;
+                if (nRecordStart == -1)
                 {
-                    fIsFound1 = true;
+                    fIsDone = true;
                 }
             }
 
-            foreach (SPListItem taskItem in taskList13.Items)
+            foreach (SPListItem settingsItem in settingsList.Items)
             {
                 try 
                 { 
-                    string strCurrItemID = taskItem["Document_Library_List_ID"].ToString();
-                    SPList taskItemList = myWeb.Lists[new Guid(strCurrItemID)];
+                    string strCurrItemID = settingsItem["Document_Library_List_ID"].ToString();
+                    SPList library = myWeb.Lists[new Guid(strCurrItemID)];
 
-                    int nCountXMLId = 0;
+                    int nCountCheckedId = 0;
                     for (int i = 0; i < strCheckedCustomListId.Length - 1; i++)
                     {
                         if (strCheckedCustomListId[i].Equals(strCurrItemID))
                         {
-                            nCountXMLId++;
+                            nCountCheckedId++;
                         }
                     }
 
-                    int nCountMemoryId = 0;
-                    for (int i = 0; i < strXMLStoreListId.Length - 1; i++)
+                    int nCountStoredId = 0;
+                    for (int i = 0; i < strStoredListId.Length - 1; i++)
                     {
-                        if (strXMLStoreListId[i].Equals(strCurrItemID))
+                        if (strStoredListId[i].Equals(strCurrItemID))
                         {
-                            nCountMemoryId++;
+                            nCountStoredId++;
                         }
                     }
 
@@ -758,46 +755,43 @@ namespace ElnoVik.DocumentAutoTitle.Utils.Layouts.ElnoVik.DocumentAutoTitle.Util
                     // A library that is not ticked loses every receiver from this
                     // assembly. The loop runs backwards because Delete removes entries and shifts
                     // the indexes after them.
-                    if (nCountXMLId == 0)
+                    if (nCountCheckedId == 0)
                     {
                         //Remove the event receivers
-                        for (int i = taskItemList.EventReceivers.Count - 1; i >= 0; --i)
+                        for (int i = library.EventReceivers.Count - 1; i >= 0; --i)
                         {
                             // Receivers are matched on the full strong name. It must stay
-                            // identical to the one written at line 665.
-                            if (taskItemList.EventReceivers[i].Assembly == "ElnoVik.DocumentAutoTitle, Version=1.00.01.00, Culture=neutral, PublicKeyToken=36de670b0b7790cc")
+                            // identical to the one written below.
+                            if (library.EventReceivers[i].Assembly == "ElnoVik.DocumentAutoTitle, Version=1.00.01.00, Culture=neutral, PublicKeyToken=36de670b0b7790cc")
                             {
-                                taskItemList.EventReceivers[i].Delete();
+                                library.EventReceivers[i].Delete();
                             }
                         }
                     }
                     // A ticked library that had a settings item before this save has its receivers
                     // already.
-                    else if (nCountMemoryId == 0)
+                    else if (nCountStoredId == 0)
                     {
                         //Add the event receivers..
-                        SPEventReceiverDefinition definition = taskItemList.EventReceivers.Add();
-
-                        definition = taskItemList.EventReceivers.Add();
-                        definition.Assembly = "ElnoVik.DocumentAutoTitle, Version=1.00.01.00, Culture=neutral, PublicKeyToken=36de670b0b7790cc";
-                        definition.Class = "ElnoVik.DocumentAutoTitle.ItemAddedorUpdated.ItemAddedorUpdated";
-                        definition.Name = "XSDocumentAutoTitleEventReceiverAdded";
-                        definition.Type = SPEventReceiverType.ItemAdded;
+                        SPEventReceiverDefinition addedDefinition = library.EventReceivers.Add();
+                        addedDefinition.Assembly = "ElnoVik.DocumentAutoTitle, Version=1.00.01.00, Culture=neutral, PublicKeyToken=36de670b0b7790cc";
+                        addedDefinition.Class = "ElnoVik.DocumentAutoTitle.ItemAddedorUpdated.ItemAddedorUpdated";
+                        addedDefinition.Name = "XSDocumentAutoTitleEventReceiverAdded";
+                        addedDefinition.Type = SPEventReceiverType.ItemAdded;
                         // Both receivers run synchronously, with sequence number 1000, for the
                         // added and the updated events.
-                        definition.SequenceNumber = 1000;
-                        definition.Synchronization = SPEventReceiverSynchronization.Synchronous;
-                        definition.Update();
+                        addedDefinition.SequenceNumber = 1000;
+                        addedDefinition.Synchronization = SPEventReceiverSynchronization.Synchronous;
+                        addedDefinition.Update();
 
-                        SPEventReceiverDefinition definition1 = taskItemList.EventReceivers.Add();
-                        definition1 = taskItemList.EventReceivers.Add();
-                        definition1.Assembly = "ElnoVik.DocumentAutoTitle, Version=1.00.01.00, Culture=neutral, PublicKeyToken=36de670b0b7790cc";
-                        definition1.Class = "ElnoVik.DocumentAutoTitle.ItemAddedorUpdated.ItemAddedorUpdated";
-                        definition1.Name = "XSDocumentAutoTitleEventReceiverUpdated";
-                        definition1.Type = SPEventReceiverType.ItemUpdated;
-                        definition1.SequenceNumber = 1000;
-                        definition1.Synchronization = SPEventReceiverSynchronization.Synchronous;
-                        definition1.Update();
+                        SPEventReceiverDefinition updatedDefinition = library.EventReceivers.Add();
+                        updatedDefinition.Assembly = "ElnoVik.DocumentAutoTitle, Version=1.00.01.00, Culture=neutral, PublicKeyToken=36de670b0b7790cc";
+                        updatedDefinition.Class = "ElnoVik.DocumentAutoTitle.ItemAddedorUpdated.ItemAddedorUpdated";
+                        updatedDefinition.Name = "XSDocumentAutoTitleEventReceiverUpdated";
+                        updatedDefinition.Type = SPEventReceiverType.ItemUpdated;
+                        updatedDefinition.SequenceNumber = 1000;
+                        updatedDefinition.Synchronization = SPEventReceiverSynchronization.Synchronous;
+                        updatedDefinition.Update();
                     }
                 }
                 catch(Exception ex)
@@ -807,20 +801,20 @@ namespace ElnoVik.DocumentAutoTitle.Utils.Layouts.ElnoVik.DocumentAutoTitle.Util
             }
             {
                 // Removes the settings item of every library that is not ticked.
-                SPListItemCollection itemsToRemove = taskList13.Items;
+                SPListItemCollection itemsToRemove = settingsList.Items;
                 int itemCount = itemsToRemove.Count;
                 for (int i = 0; i < itemCount; i++)
                 {
                     SPListItem itemToRemove = itemsToRemove[i];
-                    int nCountXMLId = 0;
+                    int nCountCheckedId = 0;
                     for (int j = 0; j < strCheckedCustomListId.Length - 1; j++)
                     {
                         if (strCheckedCustomListId[j].Equals(itemToRemove["Document_Library_List_ID"].ToString()))
                         {
-                            nCountXMLId++;
+                            nCountCheckedId++;
                         }
                     }
-                    if (nCountXMLId == 0)
+                    if (nCountCheckedId == 0)
                     {
                         // Delete shrinks the collection, so the index and count step back to avoid
                         // skipping the item that moves into this position.
@@ -830,7 +824,7 @@ namespace ElnoVik.DocumentAutoTitle.Utils.Layouts.ElnoVik.DocumentAutoTitle.Util
                     }
                 }
 
-                taskList13.Update();
+                settingsList.Update();
 
                 // Rebuilds the hidden store from what was actually saved, so the next postback
                 // starts from persisted data.
@@ -840,25 +834,24 @@ namespace ElnoVik.DocumentAutoTitle.Utils.Layouts.ElnoVik.DocumentAutoTitle.Util
 
         public void Update_Hidden_Settings_Store()
         {
-            Microsoft.SharePoint.SPSite mySite = SPControl.GetContextSite(Context);
             SPWeb myWeb = SPContext.Current.Web;
 
-            SPList taskList13 = myWeb.Lists["XStream Document Auto Title Settings"];
+            SPList settingsList = myWeb.Lists["XStream Document Auto Title Settings"];
 
             _contentOnCustomList = "";
             string s = "";
 
-            foreach (SPListItem taskItem1 in taskList13.Items)
+            foreach (SPListItem settingsItem in settingsList.Items)
             {
-                s += taskItem1["Document_Library_List_ID"].ToString() + ONE_DOCUMENTLIB_CONTENT_SEPARATOR +
-                    taskItem1["Exclude_File_Extension"].ToString() + ONE_DOCUMENTLIB_CONTENT_SEPARATOR +
-                    taskItem1["Always_Set_Title"].ToString() + ONE_DOCUMENTLIB_CONTENT_SEPARATOR +
-                    taskItem1["Prefix_Text"].ToString() + ONE_DOCUMENTLIB_CONTENT_SEPARATOR +
-                    taskItem1["Prefix_List_Column"].ToString() + ONE_DOCUMENTLIB_CONTENT_SEPARATOR +
-                    taskItem1["Prefix_Post_Text"].ToString() + ONE_DOCUMENTLIB_CONTENT_SEPARATOR +
-                    taskItem1["Postfix_Text"].ToString() + ONE_DOCUMENTLIB_CONTENT_SEPARATOR +
-                    taskItem1["Postfix_List_Column"].ToString() + ONE_DOCUMENTLIB_CONTENT_SEPARATOR +
-                    taskItem1["Postfix_Post_Text"].ToString() + TWO_DOCUMENTLIB_CONTENT_SEPARATOR;
+                s += settingsItem["Document_Library_List_ID"].ToString() + ONE_DOCUMENTLIB_CONTENT_SEPARATOR +
+                    settingsItem["Exclude_File_Extension"].ToString() + ONE_DOCUMENTLIB_CONTENT_SEPARATOR +
+                    settingsItem["Always_Set_Title"].ToString() + ONE_DOCUMENTLIB_CONTENT_SEPARATOR +
+                    settingsItem["Prefix_Text"].ToString() + ONE_DOCUMENTLIB_CONTENT_SEPARATOR +
+                    settingsItem["Prefix_List_Column"].ToString() + ONE_DOCUMENTLIB_CONTENT_SEPARATOR +
+                    settingsItem["Prefix_Post_Text"].ToString() + ONE_DOCUMENTLIB_CONTENT_SEPARATOR +
+                    settingsItem["Postfix_Text"].ToString() + ONE_DOCUMENTLIB_CONTENT_SEPARATOR +
+                    settingsItem["Postfix_List_Column"].ToString() + ONE_DOCUMENTLIB_CONTENT_SEPARATOR +
+                    settingsItem["Postfix_Post_Text"].ToString() + TWO_DOCUMENTLIB_CONTENT_SEPARATOR;
             }
 
             uxHiddenFieldStore.Value = s;
@@ -879,20 +872,20 @@ namespace ElnoVik.DocumentAutoTitle.Utils.Layouts.ElnoVik.DocumentAutoTitle.Util
         {
             string strActive = uxHiddenFieldStore.Value;
 
-            foreach (GridViewRow gvr1 in uxGridDocumentLibLists.Rows)
+            foreach (GridViewRow row in uxGridDocumentLibLists.Rows)
             {
-                Label labelText1 = (Label)gvr1.FindControl("labelcontrol");
-                System.Web.UI.WebControls.CheckBox myCheckBox1 = (System.Web.UI.WebControls.CheckBox)gvr1.FindControl("checkboxcontrol");
+                Label label = (Label)row.FindControl("labelcontrol");
+                System.Web.UI.WebControls.CheckBox checkBox = (System.Web.UI.WebControls.CheckBox)row.FindControl("checkboxcontrol");
 
-                string strLabelText = labelText1.Text;
+                string strLabelText = label.Text;
                 
                 SPWeb myweb = SPContext.Current.Web;
                 string strListId = string.Empty;
-                foreach (SPList taskList in myweb.Lists)
+                foreach (SPList list in myweb.Lists)
                 {
-                    if ((taskList.BaseTemplate == SPListTemplateType.DocumentLibrary) && taskList.Title.Equals(strLabelText, StringComparison.CurrentCultureIgnoreCase))
+                    if ((list.BaseTemplate == SPListTemplateType.DocumentLibrary) && list.Title.Equals(strLabelText, StringComparison.CurrentCultureIgnoreCase))
                     {
-                        strListId = taskList.ID.ToString();
+                        strListId = list.ID.ToString();
                     }
                 }
 
@@ -907,10 +900,10 @@ namespace ElnoVik.DocumentAutoTitle.Utils.Layouts.ElnoVik.DocumentAutoTitle.Util
                     string strPostfixPostText = NO_USR_ENTRY;
 
                     string ReplWith = strListId + ONE_DOCUMENTLIB_CONTENT_SEPARATOR + "false" + ONE_DOCUMENTLIB_CONTENT_SEPARATOR +
-                    "false" + ONE_DOCUMENTLIB_CONTENT_SEPARATOR + strPrefixText.ToString() +
-                    ONE_DOCUMENTLIB_CONTENT_SEPARATOR + strPrefixColumn.ToString() + ONE_DOCUMENTLIB_CONTENT_SEPARATOR + strPrefixPostText.ToString() +
-                    ONE_DOCUMENTLIB_CONTENT_SEPARATOR + strPostfixText.ToString() + ONE_DOCUMENTLIB_CONTENT_SEPARATOR + strPostfixColumn.ToString() +
-                    ONE_DOCUMENTLIB_CONTENT_SEPARATOR + strPostfixPostText.ToString() +
+                    "false" + ONE_DOCUMENTLIB_CONTENT_SEPARATOR + strPrefixText +
+                    ONE_DOCUMENTLIB_CONTENT_SEPARATOR + strPrefixColumn + ONE_DOCUMENTLIB_CONTENT_SEPARATOR + strPrefixPostText +
+                    ONE_DOCUMENTLIB_CONTENT_SEPARATOR + strPostfixText + ONE_DOCUMENTLIB_CONTENT_SEPARATOR + strPostfixColumn +
+                    ONE_DOCUMENTLIB_CONTENT_SEPARATOR + strPostfixPostText +
                     TWO_DOCUMENTLIB_CONTENT_SEPARATOR;
 
                     strActive += ReplWith;
@@ -946,31 +939,30 @@ namespace ElnoVik.DocumentAutoTitle.Utils.Layouts.ElnoVik.DocumentAutoTitle.Util
 
             SPWeb myweb = SPContext.Current.Web;
             string strLastActiveListId = string.Empty;
-            foreach (SPList taskList in myweb.Lists)
+            foreach (SPList list in myweb.Lists)
             {
-                if ((taskList.BaseTemplate == SPListTemplateType.DocumentLibrary) && taskList.Title.Equals(strLastActiveSelected, StringComparison.CurrentCultureIgnoreCase))
+                if ((list.BaseTemplate == SPListTemplateType.DocumentLibrary) && list.Title.Equals(strLastActiveSelected, StringComparison.CurrentCultureIgnoreCase))
                 {
-                    strLastActiveListId = taskList.ID.ToString();
+                    strLastActiveListId = list.ID.ToString();
                 }
             }
 
-            SPWeb myweb1 = SPContext.Current.Web;
-            myweb1.AllowUnsafeUpdates = true;
+            myweb.AllowUnsafeUpdates = true;
             bool fIsFirst = true;
 
             // The dropdowns are filled only once. Their items then persist in view state across
             // later library switches.
             if (uxPostfixDropdown.Items.Count == 0 || uxPrefixDropdown.Items.Count == 0)
             {
-                foreach (SPList taskList in myweb1.Lists)
+                foreach (SPList list in myweb.Lists)
                 {
-                    if ((taskList.BaseTemplate == SPListTemplateType.DocumentLibrary) && taskList.Title.Equals(strLastActiveSelected, StringComparison.CurrentCultureIgnoreCase))
+                    if ((list.BaseTemplate == SPListTemplateType.DocumentLibrary) && list.Title.Equals(strLastActiveSelected, StringComparison.CurrentCultureIgnoreCase))
                     {
                         if (fIsFirst)
                         {
                             fIsFirst = false;
-                            // The placeholder's value is empty. Setting SelectedValue to "" at
-                            // lines 886, 964 and elsewhere selects it.
+                            // The placeholder's value is empty. Setting SelectedValue to "", as
+                            // UpdateOn_SelectAll and this method do, selects it.
                             ListItem listItemPrefixNA = new ListItem("Select a list column", "");
                             uxPrefixDropdown.Items.Add(listItemPrefixNA);
 
@@ -978,7 +970,7 @@ namespace ElnoVik.DocumentAutoTitle.Utils.Layouts.ElnoVik.DocumentAutoTitle.Util
                             uxPostfixDropdown.Items.Add(listItemPostfixNA);
                         }
 
-                        foreach (SPField field in taskList.Fields)
+                        foreach (SPField field in list.Fields)
                         {
                             // Only visible built-in fields of the listed types are offered. Title
                             // is excluded.
@@ -1147,14 +1139,14 @@ namespace ElnoVik.DocumentAutoTitle.Utils.Layouts.ElnoVik.DocumentAutoTitle.Util
                     uxPostfixLast.Text = "";
                 }
             }
-            myweb1.AllowUnsafeUpdates = false;
+            myweb.AllowUnsafeUpdates = false;
         }
 
 
         /// <summary>
         /// The current library's pending edits are saved first. Afterwards every library gets a
         /// record and every row is ticked. The page then switches into the Select All mode that
-        /// line 264 checks.
+        /// Page_Load checks.
         /// </summary>
         public void SelectAllListItems(object sender, EventArgs eArgs)
         {
@@ -1165,10 +1157,10 @@ namespace ElnoVik.DocumentAutoTitle.Utils.Layouts.ElnoVik.DocumentAutoTitle.Util
             
             UpdateOn_SelectAll();
 
-            foreach (GridViewRow gvr1 in uxGridDocumentLibLists.Rows)
+            foreach (GridViewRow row in uxGridDocumentLibLists.Rows)
             {
-                System.Web.UI.WebControls.CheckBox myCheckBox = (System.Web.UI.WebControls.CheckBox)gvr1.FindControl("checkboxcontrol");
-                myCheckBox.Checked = true;
+                System.Web.UI.WebControls.CheckBox checkBox = (System.Web.UI.WebControls.CheckBox)row.FindControl("checkboxcontrol");
+                checkBox.Checked = true;
             }
 
             uxHiddenFieldCurrentDocumentLibrary.Value = "SelectAll";
@@ -1191,18 +1183,18 @@ namespace ElnoVik.DocumentAutoTitle.Utils.Layouts.ElnoVik.DocumentAutoTitle.Util
 
             // Unticking changes only the grid. Records stay in the store until Save removes the
             // settings items of unticked libraries.
-            foreach (GridViewRow gvr1 in uxGridDocumentLibLists.Rows)
+            foreach (GridViewRow row in uxGridDocumentLibLists.Rows)
             {
-                System.Web.UI.WebControls.CheckBox myCheckBox = (System.Web.UI.WebControls.CheckBox)gvr1.FindControl("checkboxcontrol");
-                myCheckBox.Checked = false;
+                System.Web.UI.WebControls.CheckBox checkBox = (System.Web.UI.WebControls.CheckBox)row.FindControl("checkboxcontrol");
+                checkBox.Checked = false;
             }
         }
 
         public void CancelSettings(object sender, EventArgs eArgs)
         {
             Microsoft.SharePoint.SPSite mySite = SPContext.Current.Site;
-            string muUrl = mySite.Url;
-            this.Response.Redirect(muUrl + "/_layouts/settings.aspx");
+            string siteUrl = mySite.Url;
+            this.Response.Redirect(siteUrl + "/_layouts/settings.aspx");
         }
 
         public void saveChangedSettings(object sender, EventArgs eArgs)
@@ -1218,8 +1210,8 @@ namespace ElnoVik.DocumentAutoTitle.Utils.Layouts.ElnoVik.DocumentAutoTitle.Util
 
             // Runs after UpdateCustomList returns. Any exception thrown there that is not caught
             // stops the handler before the alert is registered.
-            string cstext1 = "alert('Changes saved.');";
-            Page.ClientScript.RegisterStartupScript(typeof(Page), "ButtonAlert", cstext1, true);
+            string alertScript = "alert('Changes saved.');";
+            Page.ClientScript.RegisterStartupScript(typeof(Page), "ButtonAlert", alertScript, true);
         }
     }
 }
