@@ -52,7 +52,7 @@ namespace ElnoVik.DocumentAutoTitle.Utils.Layouts.ElnoVik.DocumentAutoTitle.Util
         System.Web.UI.WebControls.CheckBox cb;
 
         /// <summary>
-        /// This method defines the formety for Checkbox.
+        /// This method defines the form of the Checkbox.
         /// </summary>
         /// <param name="container">Gridview type container</param>
         public void InstantiateIn(System.Web.UI.Control container)
@@ -83,7 +83,7 @@ namespace ElnoVik.DocumentAutoTitle.Utils.Layouts.ElnoVik.DocumentAutoTitle.Util
         System.Web.UI.WebControls.Label lbl;
 
         /// <summary>
-        /// This method defines the formety for Label.
+        /// This method defines the form of the Label.
         /// </summary>
         /// <param name="container">Gridview type container</param>
         public void InstantiateIn(System.Web.UI.Control container)
@@ -104,9 +104,8 @@ namespace ElnoVik.DocumentAutoTitle.Utils.Layouts.ElnoVik.DocumentAutoTitle.Util
             GridViewRow row = (sender as TableCell).Parent as GridViewRow;
 
             String CheckboxlabelString = (row.DataItem as DataRowView)["Checkboxlabel"].ToString();
-            String hi =CheckboxlabelString;
 
-            lbl.Text = hi;
+            lbl.Text = CheckboxlabelString;
             lbl.ID = "labelcontrol";
             lbl.Attributes.Add("onclick", "checkboxlabelHit('" + HttpUtility.JavaScriptStringEncode(CheckboxlabelString) + "')");
         }
