@@ -34,14 +34,14 @@ namespace ElnoVik.DocumentAutoTitle.CustomAction.Features.XSCustomAction
                 SPSite caSite = webApplication.Sites[0];
                 CA_URL = caSite.Url;
                 caSite.Dispose();
-                string btnURL = string.Empty;
+                string linkURL = string.Empty;
 
-                string WebAppPath = "TEMPLATE\\FEATURES\\ElnoVik.DocumentAutoTitle.CustomAction_XSCustomAction\\XMLContainer\\AutoTitle_CA.xml";
-                string fullWebAppPath = SPUtility.GetGenericSetupPath(WebAppPath);
+                string elementsPath = "TEMPLATE\\FEATURES\\ElnoVik.DocumentAutoTitle.CustomAction_XSCustomAction\\XMLContainer\\AutoTitle_CA.xml";
+                string fullElementsPath = SPUtility.GetGenericSetupPath(elementsPath);
                 XmlDocument xml = new XmlDocument();
                 // With no resolver, external entities and DTDs in the menu file are not fetched.
                 xml.XmlResolver = null;
-                xml.Load(fullWebAppPath);
+                xml.Load(fullElementsPath);
                 XmlNode docElement = xml.DocumentElement;
                 XmlNodeList nodeList = docElement.ChildNodes;
                 foreach (XmlNode node in nodeList)
@@ -60,15 +60,15 @@ namespace ElnoVik.DocumentAutoTitle.CustomAction.Features.XSCustomAction
                             // time.
                             if (currNode.Attributes["Url"].InnerText.StartsWith("/_admin"))
                             {
-                                btnURL = CA_URL + currNode.Attributes["Url"].InnerText;
-                                currNode.Attributes["Url"].InnerText = btnURL;
+                                linkURL = CA_URL + currNode.Attributes["Url"].InnerText;
+                                currNode.Attributes["Url"].InnerText = linkURL;
                             }
                         }
                     }
                 }
                 // This writes the shared feature file on disk, which runs under the elevated
                 // identity.
-                xml.Save(fullWebAppPath);
+                xml.Save(fullElementsPath);
             });
         }
 
@@ -81,41 +81,41 @@ namespace ElnoVik.DocumentAutoTitle.CustomAction.Features.XSCustomAction
                 // The cast gives null when the feature's parent is not an SPSite; the null
                 // reference then lands in the catch and the elevated retry hits the same cast
                 // again.
-                SPSite site2 = properties.Feature.Parent as SPSite;
-                site2.AllowUnsafeUpdates = true;
+                SPSite site = properties.Feature.Parent as SPSite;
+                site.AllowUnsafeUpdates = true;
                 // Each SPWeb from AllWebs is opened here and disposed at the end of its pass.
-                foreach (SPWeb web2 in site2.AllWebs)
+                foreach (SPWeb web in site.AllWebs)
                 {
-                    web2.AllowUnsafeUpdates = true;
+                    web.AllowUnsafeUpdates = true;
                     int numberOfLists = 0;
-                    foreach (SPList list1 in web2.Lists)
+                    foreach (SPList list in web.Lists)
                     {
                         // The title match is exact and case-sensitive, and only generic lists
                         // count; renamed settings lists are left in place.
-                        if (list1.BaseTemplate == SPListTemplateType.GenericList && list1.Title.Equals("XStream Document Auto Title Settings"))
+                        if (list.BaseTemplate == SPListTemplateType.GenericList && list.Title.Equals("XStream Document Auto Title Settings"))
                         {
                             numberOfLists++;
                         }
                     }
 
-                    // Deleting a list while enumerating web2.Lists would invalidate the
+                    // Deleting a list while enumerating web.Lists would invalidate the
                     // enumeration, so the matches are counted first and then removed one per pass,
                     // each pass starting a fresh enumeration and stopping after one delete.
                     for (int i = 0; i < numberOfLists; i++)
                     {
-                        foreach (SPList list1 in web2.Lists)
+                        foreach (SPList list in web.Lists)
                         {
-                            if (list1.BaseTemplate == SPListTemplateType.GenericList && list1.Title.Equals("XStream Document Auto Title Settings"))
+                            if (list.BaseTemplate == SPListTemplateType.GenericList && list.Title.Equals("XStream Document Auto Title Settings"))
                             {
-                                web2.Lists.Delete(list1.ID);
+                                web.Lists.Delete(list.ID);
                                 break;
                             }
                         }
                     }
-                    web2.AllowUnsafeUpdates = false;
-                    web2.Dispose();
+                    web.AllowUnsafeUpdates = false;
+                    web.Dispose();
                 }
-                site2.AllowUnsafeUpdates = false;
+                site.AllowUnsafeUpdates = false;
             }
             catch (Exception)
             {
@@ -132,9 +132,9 @@ namespace ElnoVik.DocumentAutoTitle.CustomAction.Features.XSCustomAction
                     {
                         web.AllowUnsafeUpdates = true;
                         int numberOfLists = 0;
-                        foreach (SPList list1 in web.Lists)
+                        foreach (SPList list in web.Lists)
                         {
-                            if (list1.BaseTemplate == SPListTemplateType.GenericList && list1.Title.Equals("XStream Document Auto Title Settings"))
+                            if (list.BaseTemplate == SPListTemplateType.GenericList && list.Title.Equals("XStream Document Auto Title Settings"))
                             {
                                 numberOfLists++;
                             }
@@ -142,11 +142,11 @@ namespace ElnoVik.DocumentAutoTitle.CustomAction.Features.XSCustomAction
 
                         for (int i = 0; i < numberOfLists; i++)
                         {
-                            foreach (SPList list1 in web.Lists)
+                            foreach (SPList list in web.Lists)
                             {
-                                if (list1.BaseTemplate == SPListTemplateType.GenericList && list1.Title.Equals("XStream Document Auto Title Settings"))
+                                if (list.BaseTemplate == SPListTemplateType.GenericList && list.Title.Equals("XStream Document Auto Title Settings"))
                                 {
-                                    web.Lists.Delete(list1.ID);
+                                    web.Lists.Delete(list.ID);
                                     break;
                                 }
                             }
