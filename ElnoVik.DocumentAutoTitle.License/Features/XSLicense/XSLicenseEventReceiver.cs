@@ -70,7 +70,7 @@ namespace ElnoVik.DocumentAutoTitle.License.Features.XSLicense
 
 							}
 							// Add Entries to the list if Feature is activated from Manage Server Farm Features Screen
-							SPList splistItem = objSpWeb.Lists["XSProductList"];
+							SPList productList = objSpWeb.Lists["XSProductList"];
 							// build a query to check whether entry exists:
 							SPQuery objQuery = new SPQuery();
 							objQuery.Query = "<Where><Eq><FieldRef Name='ProductName' /><Value Type='Text'>" + PRODUCT_NAME + "|" + CA_URL + PRODUCT_LICENSEURL + "</Value></Eq></Where>";
@@ -78,17 +78,17 @@ namespace ElnoVik.DocumentAutoTitle.License.Features.XSLicense
 							SPListItem oNewItem;
 							try
 							{
-								collItems = splistItem.GetItems(objQuery);
+								collItems = productList.GetItems(objQuery);
 								if (collItems.Count == 0)
 								{
 									// the entry doesn't exist We need to add an entry
-									oNewItem = splistItem.Items.Add();
+									oNewItem = productList.Items.Add();
 									oNewItem["ProductImage"] = PRODUCT_LOGO;
 									oNewItem["ProductName"] = PRODUCT_NAME + "|" + CA_URL + PRODUCT_LICENSEURL;
 									// Version
 									object objVersion = null;
 									SPFarm farm = SPFarm.Local;
-									string strSolutionKey = "Solution_" + PRODUCT_ID.ToString() + "_Version";
+									string strSolutionKey = "Solution_" + PRODUCT_ID + "_Version";
 									objVersion = farm.Properties[strSolutionKey] as Version;
 									if (!Convert.ToString(objVersion).Equals(string.Empty))
 									{
@@ -171,13 +171,13 @@ namespace ElnoVik.DocumentAutoTitle.License.Features.XSLicense
 						try
 						{
 
-							SPList splistItem = objSpWeb.Lists["XSProductList"];
-							SPListItemCollection listcollItems = splistItem.Items;
+							SPList productList = objSpWeb.Lists["XSProductList"];
+							SPListItemCollection listcollItems = productList.Items;
 							int itemCount = listcollItems.Count;
 							for (int j = 0; j < itemCount; j++)
 							{
 								SPListItem slitem = listcollItems[j];
-								if (((string)slitem["ProductName"]).ToString().StartsWith(PRODUCT_NAME))
+								if (((string)slitem["ProductName"]).StartsWith(PRODUCT_NAME))
 								{
 									listcollItems.Delete(j);
 									break;
