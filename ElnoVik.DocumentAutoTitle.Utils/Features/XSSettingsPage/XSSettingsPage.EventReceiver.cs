@@ -23,19 +23,19 @@ namespace ElnoVik.DocumentAutoTitle.Utils.Features.XSSettingsPage
         {
 
             SPWebService service = SPWebService.AdministrationService;
-            SPAdministrationWebApplication web = service.WebApplications.GetValue<SPAdministrationWebApplication>();
+            SPAdministrationWebApplication adminWebApp = service.WebApplications.GetValue<SPAdministrationWebApplication>();
             string CA_URL = "";
-            CA_URL = web.Sites[0].Url;
+            CA_URL = adminWebApp.Sites[0].Url;
 
             SPSecurity.RunWithElevatedPrivileges(delegate()
             {
                 using (SPSite site = new SPSite(CA_URL))
                 {
                     site.AllowUnsafeUpdates = true;
-                    using (SPWeb web1 = site.OpenWeb())
+                    using (SPWeb web = site.OpenWeb())
                     {
-                        web1.AllowUnsafeUpdates = true;
-                        bool remoteDenied1020 = SPWebService.ContentService.RemoteAdministratorAccessDenied;
+                        web.AllowUnsafeUpdates = true;
+                        bool remoteDeniedBeforeJobs = SPWebService.ContentService.RemoteAdministratorAccessDenied;
                         try
                         {
                             SPWebService.ContentService.RemoteAdministratorAccessDenied = false;
@@ -52,37 +52,37 @@ namespace ElnoVik.DocumentAutoTitle.Utils.Features.XSSettingsPage
                                 }
                             }
 
-                            ServiceATLUpdater myJob = new ServiceATLUpdater("XStreamATLTimerControl");
-                            SPMinuteSchedule schedule = new SPMinuteSchedule();
-                            schedule.BeginSecond = 00;
-                            schedule.EndSecond = 59;
-                            schedule.Interval = 1;
-                            myJob.Schedule = schedule;
-                            myJob.Update();
-                            SPFarm.Local.TimerService.JobDefinitions.Add(myJob);
+                            ServiceATLUpdater updaterJob = new ServiceATLUpdater("XStreamATLTimerControl");
+                            SPMinuteSchedule updaterSchedule = new SPMinuteSchedule();
+                            updaterSchedule.BeginSecond = 00;
+                            updaterSchedule.EndSecond = 59;
+                            updaterSchedule.Interval = 1;
+                            updaterJob.Schedule = updaterSchedule;
+                            updaterJob.Update();
+                            SPFarm.Local.TimerService.JobDefinitions.Add(updaterJob);
 
-                            LicenseFileGenerator myJob1 = new LicenseFileGenerator("XSLicenseGenerator");
-                            SPMinuteSchedule schedule1 = new SPMinuteSchedule();
-                            schedule1.BeginSecond = 00;
-                            schedule1.EndSecond = 59;
-                            schedule1.Interval = 10;
-                            myJob1.Schedule = schedule1;
-                            myJob1.Update();
-                            SPFarm.Local.TimerService.JobDefinitions.Add(myJob1);
+                            LicenseFileGenerator generatorJob = new LicenseFileGenerator("XSLicenseGenerator");
+                            SPMinuteSchedule generatorSchedule = new SPMinuteSchedule();
+                            generatorSchedule.BeginSecond = 00;
+                            generatorSchedule.EndSecond = 59;
+                            generatorSchedule.Interval = 10;
+                            generatorJob.Schedule = generatorSchedule;
+                            generatorJob.Update();
+                            SPFarm.Local.TimerService.JobDefinitions.Add(generatorJob);
 
                         }
-                        catch (Exception erere)
+                        catch (Exception)
                         {
                             throw;
                         }
                         finally
                         {
-                            SPWebService.ContentService.RemoteAdministratorAccessDenied = remoteDenied1020;
+                            SPWebService.ContentService.RemoteAdministratorAccessDenied = remoteDeniedBeforeJobs;
                         }
 
                         Creating_Licenselist();
 
-                        bool remoteDenied1030 = SPWebService.ContentService.RemoteAdministratorAccessDenied;
+                        bool remoteDeniedBeforeRunNow = SPWebService.ContentService.RemoteAdministratorAccessDenied;
                         try
                         {
                             SPWebService.ContentService.RemoteAdministratorAccessDenied = false;
@@ -96,16 +96,16 @@ namespace ElnoVik.DocumentAutoTitle.Utils.Features.XSSettingsPage
                             }
 
                         }
-                        catch (Exception erere)
+                        catch (Exception)
                         {
                         }
                         finally
                         {
-                            SPWebService.ContentService.RemoteAdministratorAccessDenied = remoteDenied1030;
+                            SPWebService.ContentService.RemoteAdministratorAccessDenied = remoteDeniedBeforeRunNow;
                         }
 
-                        web1.AllowUnsafeUpdates = false;
-                        web1.Dispose();
+                        web.AllowUnsafeUpdates = false;
+                        web.Dispose();
                     }
                     site.AllowUnsafeUpdates = false;
                     site.Dispose();
@@ -121,7 +121,7 @@ namespace ElnoVik.DocumentAutoTitle.Utils.Features.XSSettingsPage
            
             SPSecurity.RunWithElevatedPrivileges(delegate()
             {
-                bool remoteDenied1020 = SPWebService.ContentService.RemoteAdministratorAccessDenied;
+                bool remoteDeniedBeforeJobs = SPWebService.ContentService.RemoteAdministratorAccessDenied;
                 try
                 {
                     SPWebService.ContentService.RemoteAdministratorAccessDenied = false;
@@ -139,13 +139,13 @@ namespace ElnoVik.DocumentAutoTitle.Utils.Features.XSSettingsPage
                     }
 
                 }
-                catch (Exception erere)
+                catch (Exception)
                 {
                     throw;
                 }
                 finally
                 {
-                    SPWebService.ContentService.RemoteAdministratorAccessDenied = remoteDenied1020;
+                    SPWebService.ContentService.RemoteAdministratorAccessDenied = remoteDeniedBeforeJobs;
                 }
             });
 
