@@ -239,7 +239,7 @@ namespace ElnoVik.DocumentAutoTitle.ItemAddedorUpdated
                         SPList xsConfigList = web.Lists[XSConfigList];
 
                         bool alwaysSetTitle = false;
-                        bool excudeFileExt = false;
+                        bool excludeFileExt = false;
                         string title_prefix_text = "";
                         string title_prefix_columnname = "";
                         string title_prefix_posttext = "";
@@ -252,7 +252,7 @@ namespace ElnoVik.DocumentAutoTitle.ItemAddedorUpdated
                             if (it["Document_Library_List_ID"].ToString().Equals(list.ID.ToString(), StringComparison.CurrentCultureIgnoreCase))
                             {
                                 alwaysSetTitle = (bool)it["Always_Set_Title"];
-                                excudeFileExt = (bool)it["Exclude_File_Extension"];
+                                excludeFileExt = (bool)it["Exclude_File_Extension"];
                                 if (!(it["Prefix_Text"].ToString().Equals(NO_USR_ENTRY)))
                                 {
                                     title_prefix_text = it["Prefix_Text"].ToString();
@@ -304,7 +304,7 @@ namespace ElnoVik.DocumentAutoTitle.ItemAddedorUpdated
                                 if (item != null)
                                 {
 
-                                    if (!excudeFileExt)
+                                    if (!excludeFileExt)
                                     {
                                         string final_title = title_prefix_text + title_prefix_col_value + title_prefix_posttext + item.Name + title_postfix_text + title_postfix_col_value + title_postfix_posttext;
                                         if (final_title.Length > 255)
